@@ -13,7 +13,7 @@ namespace PelraRix;
 
 internal static class DashboardApp
 {
-    internal const string Origin = "https://dashboard.portal.example";
+    internal const string Origin = "https://dashboard.dormedor-ai.com";
     internal const string Url = $"{Origin}/setup";
 
     internal static string AppFolder => Path.Combine(
@@ -271,7 +271,7 @@ internal static class DashboardApp
         return Uri.TryCreate(url, UriKind.Absolute, out var parsed)
             && parsed.Scheme == "https"
             && parsed.Port == 443
-            && parsed.Host.Equals("dashboard.portal.example", StringComparison.OrdinalIgnoreCase);
+            && parsed.Host.Equals("dashboard.dormedor-ai.com", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -306,7 +306,7 @@ internal static class DashboardApp
             + "const body={session:" + JsonSerializer.Serialize(session)
             + ",account_login:" + JsonSerializer.Serialize(login) + "};"
             + "const lang=localStorage.getItem('sf_locale');if(lang==='es'||lang==='en')body.language=lang;"
-            + "let code=0;try{const r=await fetch('https://api.portal.example/api/setup/desktop-connected',{method:'POST',headers:{'Content-Type':'application/json','Authorization':'Bearer '+t},body:JSON.stringify(body)});code=r.status;}catch{}"
+            + "let code=0;try{const r=await fetch('https://api.dormedor-ai.com/api/setup/desktop-connected',{method:'POST',headers:{'Content-Type':'application/json','Authorization':'Bearer '+t},body:JSON.stringify(body)});code=r.status;}catch{}"
             + "chrome.webview.postMessage({op:'setup_ack',session:" + JsonSerializer.Serialize(session)
             + ",nonce:" + JsonSerializer.Serialize(nonce) + ",code});})()";
     }

@@ -124,7 +124,7 @@ internal sealed class DashboardForm : Form
         };
         back.Click += (_, _) => { if (browser.CanGoBack) browser.GoBack(); };
         reload.Click += (_, _) => browser.CoreWebView2?.Reload();
-        home.Click += (_, _) => browser.CoreWebView2?.Navigate("https://dashboard.vendor.example/setup");
+        home.Click += (_, _) => browser.CoreWebView2?.Navigate(DashboardApp.Url);
         google.Click += (_, _) => BeginGoogleLogin();
         configure.Click += async (_, _) => await OpenSetupAsync();
         accounts.Click += async (_, _) => await OpenSetupAsync(initialAccountsTab: true);
@@ -272,7 +272,7 @@ internal sealed class DashboardForm : Form
             if (sfpilotBusy) return;
             sfpilotBusy = true;
             await StartSfPilotAsync();
-            Process.Start(new ProcessStartInfo(DashboardApp.SfPilotUrl) { UseShellExecute = true })?.Dispose();
+            Process.Start(new ProcessStartInfo(SfPilotUi.PageUrl) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or System.ComponentModel.Win32Exception or System.Security.SecurityException)
         { ShowSfPilotMessage(L.T("No se pudo iniciar SFPilot: ", "SFPilot could not be started: ") + ex.Message, MessageBoxIcon.Error); }
@@ -316,7 +316,7 @@ internal sealed class DashboardForm : Form
         // A missing session or a 401 means the dashboard login has to be redone, so the view is
         // sent to the login page.
         if (reply.Error == "no_session" || reply.Code == 401)
-            browser.CoreWebView2?.Navigate("https://dashboard.vendor.example/login");
+            browser.CoreWebView2?.Navigate(DashboardApp.Origin + "/login");
         return false;
     }
 
@@ -437,7 +437,7 @@ internal sealed class DashboardForm : Form
             var token = browser.CoreWebView2 is null || !DashboardApp.IsInternalUrl(browser.Source?.AbsoluteUri ?? "")
                 ? null
                 : JsonSerializer.Deserialize<string?>(await browser.CoreWebView2.ExecuteScriptAsync(
-                    "location.origin === " + JsonSerializer.Serialize("https://dashboard.vendor.example")
+                    "location.origin === " + JsonSerializer.Serialize(DashboardApp.Origin)
                     + " ? localStorage.getItem('sf_token') : null"));
             if (string.IsNullOrWhiteSpace(token))
             {
@@ -445,7 +445,7 @@ internal sealed class DashboardForm : Form
                 // setup once a non-login dashboard page loads after sign-in.
                 setupRequested = true;
                 updateStatus.Text = L.T("Inicia sesion para cargar tu token y configurar MT5.", "Sign in to load your token and configure MT5.");
-                browser.CoreWebView2?.Navigate("https://dashboard.vendor.example/login");
+                browser.CoreWebView2?.Navigate(DashboardApp.Origin + "/login");
                 return;
             }
             setupRequested = false;
@@ -483,13 +483,13 @@ internal sealed class DashboardForm : Form
     {
         if (browser.CoreWebView2 == null) return;
         // Solo se sustituye el token donde ya está localStorage: el login sigue creándose en el dashboard.
-        var script = "if(location.origin===" + JsonSerializer.Serialize("https://dashboard.vendor.example")
+        var script = "if(location.origin===" + JsonSerializer.Serialize(DashboardApp.Origin)
             + "){localStorage.setItem('sf_token'," + JsonSerializer.Serialize(credentials.Token)
             + ");localStorage.setItem('sf_email'," + JsonSerializer.Serialize(credentials.Email)
             + ");localStorage.setItem('sf_plan'," + JsonSerializer.Serialize(credentials.Plan)
             + ");localStorage.setItem('sf_locale'," + JsonSerializer.Serialize(L.Language) + ");}";
         await browser.CoreWebView2.ExecuteScriptAsync(script);
-        browser.CoreWebView2.Navigate("https://dashboard.vendor.example/setup");
+        browser.CoreWebView2.Navigate(DashboardApp.Url);
         updateStatus.Text = L.T("Sesion de Google conectada.", "Google session connected.");
         Activate();
         BringToFront();
@@ -525,7 +525,7 @@ internal sealed class DashboardForm : Form
             // The nonce is injected on every new document, but only on the dashboard origin. Other
             // pages never get it.
             await browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-                "if(location.origin===" + JsonSerializer.Serialize("https://dashboard.vendor.example") + "){window.__sfLocalNonce=" + JsonSerializer.Serialize(sfpilotLocalNonce) + ";}");
+                "if(location.origin===" + JsonSerializer.Serialize(DashboardApp.Origin) + "){window.__sfLocalNonce=" + JsonSerializer.Serialize(sfpilotLocalNonce) + ";}");
             // A login token handed over at start-up is written into localStorage before the page's
             // own scripts run. Then the dashboard starts already signed in.
             string? bootstrapToken = DashboardApp.ReadLoginToken();
@@ -533,7 +533,7 @@ internal sealed class DashboardForm : Form
             if (bootstrapToken != null)
             {
                 // El documento de DormeDor guarda el token antes de evaluar su módulo.
-                var script = "if(location.origin===" + JsonSerializer.Serialize("https://dashboard.vendor.example")
+                var script = "if(location.origin===" + JsonSerializer.Serialize(DashboardApp.Origin)
                     + "){localStorage.setItem('sf_token'," + JsonSerializer.Serialize(bootstrapToken)
                     + ");localStorage.setItem('sf_locale'," + JsonSerializer.Serialize(L.Language) + ");}";
                 bootstrapScriptId = await browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(script);
@@ -631,7 +631,7 @@ internal sealed class DashboardForm : Form
                 message.Visible = true;
             };
             message.Visible = false;
-            browser.CoreWebView2.Navigate("https://dashboard.vendor.example/setup");
+            browser.CoreWebView2.Navigate(DashboardApp.Url);
             onboardingTimer.Start();
             // This is not awaited. The expected network, file and JSON errors are caught inside
             // it.

@@ -10,7 +10,7 @@ namespace PelraRix;
 /// transitiva del binario confirmado por la firma ECDSA del manifiesto.</summary>
 internal static class EaService
 {
-    internal const string ManifestUrl = "https://api.ea-feed.example/static/ea/latest.json";
+    internal const string ManifestUrl = "https://api.dormedor-ai.com/static/ea/latest.json";
     internal const long MinBytes = 250_000, MaxBytes = 8 * 1024 * 1024;
     private static Artifact? cached;
     private static EaManifestEntry[]? cachedChangelog;
@@ -189,7 +189,7 @@ internal static class EaService
         // fragment, and the path must end in .ex5.
         if (uri.Scheme != Uri.UriSchemeHttps || uri.Port != 443 || !string.IsNullOrEmpty(uri.UserInfo)
             || !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment)
-            || !uri.Host.Equals("api.ea-feed.example", StringComparison.OrdinalIgnoreCase)
+            || !uri.Host.Equals("api.dormedor-ai.com", StringComparison.OrdinalIgnoreCase)
             || !uri.AbsolutePath.EndsWith(".ex5", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("El origen del asesor no esta autorizado.");
     }

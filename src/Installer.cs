@@ -16,7 +16,7 @@ namespace PelraRix;
 /// </summary>
 internal static class Installer
 {
-    internal const string ServiceUrl = "https://api.trading-service.example";
+    internal const string ServiceUrl = "https://api.dormedor-ai.com";
     private static readonly UTF8Encoding Utf8 = new(false);
 
     /// <summary>

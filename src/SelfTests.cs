@@ -240,7 +240,7 @@ internal static class SelfTests
 
             // Terminal build 5320 rechaza un EA build 5660.
             Assert(!Installer.UpdateEa(terminal, SelfTests.Candidate("3.91", EHIGH), receipt,
-                _ => false, buildOf: _ => EBASE), "older terminal is skipped");
+                _ => false, terminalBuild: _ => EBASE), "older terminal is skipped");
             Assert(File.ReadAllBytes(expert).SequenceEqual(before), "EA untouched on the older terminal");
             var host = File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json"));
 
@@ -249,7 +249,7 @@ internal static class SelfTests
             {
                 Installer.Install(terminal, SelfTests.Candidate("3.91", EHIGH),
                     options with { Session = Guid.NewGuid().ToString("N") },
-                    _ => false, buildOf: _ => EBASE);
+                    _ => false, terminalBuild: _ => EBASE);
             }
             Throws(NewInstall);
             Assert(File.ReadAllBytes(expert).SequenceEqual(before), "install does not overwrite on the older terminal");
@@ -258,11 +258,11 @@ internal static class SelfTests
 
             // Mismo build: se instala. Build desconocida (exe sin versión): también.
             Assert(Installer.UpdateEa(terminal, SelfTests.Candidate("3.91", EHIGH), receipt,
-                _ => false, buildOf: _ => EHIGH), "same build installs");
+                _ => false, terminalBuild: _ => EHIGH), "same build installs");
             receipt = JsonSerializer.Deserialize<InstallReceipt>(
                 File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json")))!;
             Assert(Installer.UpdateEa(terminal, SelfTests.Candidate("3.92", EHIGH), receipt,
-                _ => false, buildOf: _ => null), "unknown terminal build does not block");
+                _ => false, terminalBuild: _ => null), "unknown terminal build does not block");
         });
         Test("path traversal rejected", () => Throws(() => Installer.Under(data, "../escape")));
         Test("dashboard stays on trusted HTTPS origin", () =>
@@ -285,7 +285,7 @@ internal static class SelfTests
                 "4.00",
                 "https://api.dormedor-ai.com/static/ea/DormeDorEA.ex5",
                 new string('A', 64), 465584, "released", "2026-09-20T10:00:00+00:00", null, "");
-            EaService.ValidateManifest(good, signed: true, verify: _ => true);
+            EaService.ValidateManifest(good, verificarFirma: true, verificador: _ => true);
 
             Throws(() => EaService.ValidateManifest(good with { Channel = "candidate" }, true, _ => true));
             Throws(() => EaService.ValidateManifest(good with { Size = 1000 }, true, _ => true));
@@ -366,7 +366,7 @@ internal static class SelfTests
         });
         Test("MT5 download is pinned to the official HTTPS file", () =>
         {
-            Mt5Bootstrap.EnsureOfficialUri(new Uri(Mt5Bootstrap.OfficialDownloadUrl));
+            Mt5Bootstrap.EnsureOfficialUri(new Uri(Mt5Bootstrap.DownloadUrl));
             Throws(() => Mt5Bootstrap.EnsureOfficialUri(new Uri(
                 "https://download.terminal.free.attacker.test/cdn/web/metaquotes.ltd/mt5/mt5setup.exe")));
             Throws(() => Mt5Bootstrap.EnsureOfficialUri(new Uri(

@@ -45,7 +45,7 @@ internal static class SetupStatus
         }
         if (!Check("license_valid"))
         {
-            return L.T("Falta autorizar https://api.trading-service.example en MT5. Ve a Herramientas > Opciones > Asesores Expertos, activa WebRequest y pega la URL. Si ya esta autorizada, comprueba el token y la cuenta.", "Authorize https://api.trading-service.example in MT5. Go to Tools > Options > Expert Advisors, enable WebRequest and paste the URL. If it is already authorized, check the token and account.");
+            return L.T("Falta autorizar https://api.dormedor-ai.com en MT5. Ve a Herramientas > Opciones > Asesores Expertos, activa WebRequest y pega la URL. Si ya esta autorizada, comprueba el token y la cuenta.", "Authorize https://api.dormedor-ai.com in MT5. Go to Tools > Options > Expert Advisors, enable WebRequest and paste the URL. If it is already authorized, check the token and account.");
         }
         if (!Check("terminal_trade_allowed") || !Check("ea_trade_allowed"))
         {

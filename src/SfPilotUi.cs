@@ -22,9 +22,9 @@ internal readonly record struct SfPilotLabel(string Kind, string Text, string Ti
 /// </summary>
 internal static class SfPilotUi
 {
-    internal const string StateUrl = "https://api.tradedesk.example/api/dashboard/sfpilot/state";
-    internal const string PairUrl = "https://api.tradedesk.example/api/dashboard/sfpilot/runner/pair";
-    internal const string PageUrl = "https://dashboard.tradedesk.example/sfpilot";
+    internal const string StateUrl = "https://api.dormedor-ai.com/api/dashboard/sfpilot/state";
+    internal const string PairUrl = "https://api.dormedor-ai.com/api/dashboard/sfpilot/runner/pair";
+    internal const string PageUrl = "https://dashboard.dormedor-ai.com/sfpilot";
 
     internal const string StateOp = "sfpilot_state";
     internal const string PairOp = "sfpilot_pair";
@@ -67,7 +67,7 @@ internal static class SfPilotUi
         if (!NonceFormat.IsMatch(nonce)) throw new ArgumentException("Invalid nonce.");
         return
             $"void(async()=>{{" +
-            $"if(location.origin!=={Literal("https://dashboard.tradedesk.example")})return;" +
+            $"if(location.origin!=={Literal("https://dashboard.dormedor-ai.com")})return;" +
             $"const t=localStorage.getItem('sf_token');" +
             $"let code=0;" +
             $"if(t){{" +
@@ -98,7 +98,7 @@ internal static class SfPilotUi
         });
         return
             $"void(async()=>{{" +
-            $"if(location.origin!=={Literal("https://dashboard.tradedesk.example")})return;" +
+            $"if(location.origin!=={Literal("https://dashboard.dormedor-ai.com")})return;" +
             $"const t=localStorage.getItem('sf_token');" +
             $"let code=0,key=null,error=null;" +
             $"if(!t){{error='no_session';}}" +

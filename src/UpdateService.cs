@@ -11,7 +11,7 @@ namespace PelraRix;
 /// <summary>Actualiza el launcher portable y, al arrancarlo, los EA de los terminales (un clic, sin la terminal).</summary>
 internal static class UpdateService
 {
-    internal const string ManifestUrl = "https://api.dormedor.example/api/setup/windows/latest.json";
+    internal const string ManifestUrl = "https://api.dormedor-ai.com/api/setup/windows/latest.json";
     /// <summary>Firma actual.</summary>
     internal const string ExpectedPublisher = "DormeDor AI";
 
@@ -326,8 +326,8 @@ internal static class UpdateService
         // the final URL after redirects.
         if (uri.Scheme != Uri.UriSchemeHttps || uri.Port != 443 || uri.UserInfo.Length > 0
             || uri.Query.Length > 0 || uri.Fragment.Length > 0
-            || (!uri.Host.Equals("downloads.dormedor.example", StringComparison.OrdinalIgnoreCase)
-                && !uri.Host.Equals("api.dormedor.example", StringComparison.OrdinalIgnoreCase))
+            || (!uri.Host.Equals("downloads.dormedor-ai.com", StringComparison.OrdinalIgnoreCase)
+                && !uri.Host.Equals("api.dormedor-ai.com", StringComparison.OrdinalIgnoreCase))
             || !uri.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("El origen de la actualizacion no esta autorizado.");
