@@ -15,6 +15,11 @@ internal static class DashboardApp
 {
     internal const string Origin = "https://dashboard.dormedor-ai.com";
     internal const string Url = $"{Origin}/setup";
+    /// <summary>
+    /// The only host and path the dashboard's own requests go to: the service's API.
+    /// </summary>
+    internal const string AllowedRequestHost = "api.dormedor-ai.com";
+    internal const string AllowedRequestPathPrefix = "/api/";
 
     internal static string AppFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -241,12 +246,11 @@ internal static class DashboardApp
 
     private static void CreateShortcut(string target, string folder)
     {
+        if (string.IsNullOrWhiteSpace(folder)) return;
         Directory.CreateDirectory(folder);
-        var shellType = Type.GetTypeFromProgID("WScript.Shell")
-            ?? throw new IOException("No se pudo crear el acceso directo.");
-        // Both COM objects are released in finally blocks so the shell instance is freed even if
-        // Save fails.
-        dynamic shell = Activator.CreateInstance(shellType)!;
+        // On Windows both are COM objects, released in finally blocks so the shell instance is freed
+        // even if Save fails.
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         try
         {
             dynamic shortcut = shell.CreateShortcut(Path.Combine(folder, "SFShuttle.lnk"));
@@ -259,9 +263,9 @@ internal static class DashboardApp
                 shortcut.Description = L.T("SFShuttle - lanzadera de DormeDor", "SFShuttle - DormeDor launcher");
                 shortcut.Save();
             }
-            finally { Marshal.FinalReleaseComObject(shortcut); }
+            finally { if (Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut); }
         }
-        finally { Marshal.FinalReleaseComObject(shell); }
+        finally { if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell); }
     }
 
     internal static bool IsInternalUrl(string url)

@@ -84,7 +84,7 @@ internal static class EaService
             // This only catches an announced length. A response without Content-Length is not
             // capped here.
             if (response.Content.Headers.ContentLength is > 256 * 1024) throw new IOException("El manifiesto del asesor es demasiado grande.");
-            await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+            using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
             var manifest = await JsonSerializer.DeserializeAsync<EaManifest>(stream, cancellationToken: cancellationToken)
                         ?? throw new InvalidDataException("El manifiesto del asesor esta vacio.");
             ValidateManifest(manifest);
@@ -128,8 +128,8 @@ internal static class EaService
         if (download.Content.Headers.ContentLength is { } anunciado && anunciado != manifest.Size)
             throw new IOException("El tamano anunciado del asesor no coincide.");
 
-        await using var memoria = new MemoryStream();
-        await using var input = await download.Content.ReadAsStreamAsync(cancellationToken);
+        using var memoria = new MemoryStream();
+        using var input = await download.Content.ReadAsStreamAsync(cancellationToken);
         var buffer = new byte[81920]; int leidos;
         while ((leidos = await input.ReadAsync(buffer, cancellationToken)) != 0)
         {

@@ -54,7 +54,7 @@ internal static class EaSignature
         try
         {
             if (string.IsNullOrWhiteSpace(manifest.Signature)) return false;
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = EcdsaP256.Create();
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeyBase64 ?? EmbeddedPublicKeyBase64), out _);
             return ecdsa.VerifyData(Payload(manifest), Convert.FromBase64String(manifest.Signature), HashAlgorithmName.SHA256);
         }
@@ -68,7 +68,7 @@ internal static class EaSignature
         // Field rules are checked before signing so that a manifest the client would reject is
         // never signed.
         EaService.ValidateManifest(manifest, verificarFirma: false);
-        using var ecdsa = ECDsa.Create();
+        using var ecdsa = EcdsaP256.Create();
         ecdsa.ImportPkcs8PrivateKey(UpdateSignature.UnprotectPrivateKey(privateFile), out _);
         var signed = manifest with { Signature = Convert.ToBase64String(ecdsa.SignData(Payload(manifest), HashAlgorithmName.SHA256)) };
         // This checks against the embedded key, not the key just used, so signing with a private

@@ -543,6 +543,12 @@ internal static class Installer
 
     private static void RestrictFile(string path)
     {
+        // Where the OS has no Windows ACLs, owner-only permissions keep the same intent.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            return;
+        }
         var security = new FileSecurity();
         // Inheritance is cut and existing rules are dropped. Only the current user, SYSTEM and
         // Administrators keep access.
@@ -556,6 +562,11 @@ internal static class Installer
 
     private static void RestrictDirectory(string path)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return;
+        }
         var security = new DirectorySecurity();
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
         foreach (var sid in AllowedSids())

@@ -10,6 +10,12 @@ internal static partial class L
 {
     internal const string DefaultLanguage = "en";
 
+    // Declared before Language: static initializers run in order, and Load reads it.
+    private static readonly string FilePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "DormeDor",
+        "language.txt");
+
     /// <summary>
     /// Initialized when L is first used. Load's result decides the language for the whole session
     /// until Select is called.
@@ -22,10 +28,26 @@ internal static partial class L
     /// </summary>
     internal static string T(string es, string en) => Es ? es : en;
 
-    private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "DormeDor",
-        "language.txt");
+    /// <summary>
+    /// True when every keyed message has both its Spanish and its English text.
+    /// </summary>
+    internal static bool IsComplete => MessageCatalog.Entries.Values.All(text => text.Es.Length > 0 && text.En.Length > 0);
+
+    /// <summary>
+    /// The saved choice: "es" in language.txt gives Spanish; anything else, or a file that is
+    /// missing or unreadable, gives the default.
+    /// </summary>
+    private static string Load()
+    {
+        try
+        {
+            return File.Exists(FilePath) && File.ReadAllText(FilePath).Trim() == "es" ? "es" : DefaultLanguage;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return DefaultLanguage;
+        }
+    }
 
     internal static void Select(string language)
     {

@@ -33,8 +33,8 @@ internal static class Mt5Bootstrap
             // Checked on the URI after redirects, up to three. A redirect that lands elsewhere is
             // refused even though it was followed.
             EnsureOfficialUri(finalUri);
-            await using (var output = new FileStream(installer, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            await using (var input = await response.Content.ReadAsStreamAsync(cancellationToken))
+            using (var output = new FileStream(installer, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var input = await response.Content.ReadAsStreamAsync(cancellationToken))
             {
                 await input.CopyToAsync(output, cancellationToken);
                 await output.FlushAsync(cancellationToken);

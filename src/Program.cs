@@ -28,10 +28,11 @@ internal static class Program
         {
             return EaService.VerifyFile(args[1]);
         }
-        // The fourth argument is optional and passed as null when absent.
-        if (args.Length is 3 or 4 && args[0] == "--sign-motor-manifest")
+        // --sign-motor-manifest IN OUT PRIV [PUB]: PUB, a base64 public key to check the signature
+        // against, is optional; without it the embedded channel key is required.
+        if (args.Length is 4 or 5 && args[0] == "--sign-motor-manifest")
         {
-            SfPilotSignature.SignFile(args[1], args[2], args.Length == 4 ? args[3] : null);
+            SfPilotSignature.SignFile(args[1], args[2], args[3], args.Length == 5 ? args[4] : null);
             return 0;
         }
         if (args.Length == 2 && args[0] == "--verify-motor-manifest")

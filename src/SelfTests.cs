@@ -56,7 +56,7 @@ internal static class SelfTests
                 request.Headers.Add("Origin", origin);
                 request.Content = new StringContent(JsonSerializer.Serialize(new
                 {
-                    nonce = value, token = "test_token_0123456789", email = "test@example.com", provider = "cloud",
+                    nonce = value, token = "test_token_0123456789", email = "test@example.com", plan = "cloud",
                 }), Encoding.UTF8, "text/plain");
                 return client.SendAsync(request).GetAwaiter().GetResult();
             }
@@ -122,7 +122,7 @@ internal static class SelfTests
             Assert(preset.Contains("InpToken=test_token_0123456789"));
             Assert(preset.Contains("InpSetupSession=" + options.Session));
             Assert(!preset.Contains("InpServerURL") && !preset.Contains("InpUsePush"));
-            Assert(receipt.PresetPath.Contains("MQL5\\Presets"));
+            Assert(receipt.PresetPath.Contains(Path.Combine("MQL5", "Presets")));
             Assert(File.ReadAllText(receipt.IniPath).Contains("ExpertParameters=DormeDorEA.set"));
             Assert(!File.ReadAllText(receipt.IniPath).Contains("[Common]"));
             Assert(File.ReadAllText(account) == "preserve broker database");
@@ -391,7 +391,7 @@ internal static class SelfTests
         });
         Test("update signature rejects every manifest mutation", () =>
         {
-            using var key = System.Security.Cryptography.ECDsa.Create(
+            using var key = EcdsaP256.Create(
                 System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
             var unsigned = new UpdateService.UpdateManifest("2.0.0",
                 "https://downloads.dormedor-ai.com/windows/SFShuttle-2.0.0.exe",
@@ -553,7 +553,7 @@ internal static class SelfTests
     {
         const string UnpairUrl = "https://api.dormedor-ai.com/api/sfpilot/runner/unpair";
         const string ManifestUrl = "https://api.dormedor-ai.com/api/sfpilot/motor/manifest";
-        var signer = System.Security.Cryptography.ECDsa.Create(
+        var signer = EcdsaP256.Create(
             System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
         try
         {
@@ -917,10 +917,10 @@ internal static class SelfTests
             // ---- módulo 1: arranque automático, llave y supervisor --------------
             Test("SFPilot Run key value, motor key format and command line without the key", () =>
             {
-                var launcher = @"C:\Users\Test\AppData\Local\Programs\DormeDor\DormeDor.exe";
+                var launcher = Path.Combine(root, "Programs", "DormeDor", "DormeDor.exe");
                 Assert(SfPilotAutostart.Value(launcher) == "\"" + launcher + "\" --sfpilot-motor", "Run key value");
                 Throws(() => SfPilotAutostart.Value(@"DormeDor.exe"));
-                Throws(() => SfPilotAutostart.Value(@"C:\a""b\DormeDor.exe"));
+                Throws(() => SfPilotAutostart.Value(Path.Combine(root, "a\"b", "DormeDor.exe")));
 
                 Assert(SfPilotKey.IsValid("sfk_" + new string('a', 16)) &&
                     SfPilotKey.IsValid("sfk_" + new string('Z', 128)) &&
@@ -981,7 +981,7 @@ internal static class SelfTests
                 Assert(File.ReadAllText(paths.Settings).Contains("\"terminal_path\"") &&
                     File.ReadAllText(paths.Settings).Contains("\"autostart\""));
                 // una ruta a un terminal que no existe no se acepta
-                Assert(!SfPilotSettings.ValidTerminal(@"C:\MT5\terminal64.exe") &&
+                Assert(!SfPilotSettings.ValidTerminal(Path.Combine(root, "MT5", "terminal64.exe")) &&
                     !SfPilotSettings.ValidTerminal("terminal64.exe") && !SfPilotSettings.ValidTerminal(null));
             });
             Test("SFPilot WebView scripts carry the nonce and keep the dashboard token inside the page", () =>

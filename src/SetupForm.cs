@@ -388,10 +388,11 @@ internal sealed class SetupForm : Form
     private static void CreateShortcut(Terminal terminal, InstallReceipt receipt, string folder)
     {
         if (string.IsNullOrWhiteSpace(folder)) return;
+        // A desktop folder may not exist yet (Mono on Linux); the shortcut needs it.
+        Directory.CreateDirectory(folder);
         var profile = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(terminal.DataFolder))).Substring(0, 8);
         var linkPath = Path.Combine(folder, $"DormeDor MT5 {profile}.lnk");
-        var shellType = Type.GetTypeFromProgID("WScript.Shell") ?? throw new IOException("No se pudo crear el acceso directo de Windows.");
-        dynamic? shell = Activator.CreateInstance(shellType);
+        dynamic? shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         try
         {
             dynamic? shortcut = shell!.CreateShortcut(linkPath);
@@ -404,9 +405,9 @@ internal sealed class SetupForm : Form
                 shortcut.IconLocation = $"{terminal.ExePath},0";
                 shortcut.Save();
             }
-            finally { Marshal.FinalReleaseComObject(shortcut!); }
+            finally { if (Marshal.IsComObject(shortcut!)) Marshal.FinalReleaseComObject(shortcut!); }
         }
-        finally { Marshal.FinalReleaseComObject(shell!); }
+        finally { if (Marshal.IsComObject(shell!)) Marshal.FinalReleaseComObject(shell!); }
     }
 
     private static void OpenUrl(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();

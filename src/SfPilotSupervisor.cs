@@ -474,7 +474,6 @@ internal sealed class SfPilotSupervisor
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
-            StandardInputEncoding = new UTF8Encoding(false),
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8,
             WorkingDirectory = motor.AppDir,
@@ -511,9 +510,11 @@ internal sealed class SfPilotSupervisor
         try
         {
             // The key goes through stdin, not the argument list, so it does not appear in the
-            // child's command line.
-            process.StandardInput.Write(key + "\n");
-            process.StandardInput.Flush();
+            // child's command line. Its UTF-8 bytes go to the pipe itself, not through the
+            // StandardInput writer, whose encoding on .NET Framework and Mono is the console's.
+            var line = new UTF8Encoding(false).GetBytes(key + "\n");
+            process.StandardInput.BaseStream.Write(line, 0, line.Length);
+            process.StandardInput.BaseStream.Flush();
         }
         catch (IOException)
         {

@@ -60,7 +60,7 @@ internal static class UpdateService
             throw new IOException("El manifiesto de actualizacion es demasiado grande.");
         }
 
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         var manifest = await JsonSerializer.DeserializeAsync<UpdateManifest>(stream, cancellationToken: cancellationToken)
             ?? throw new InvalidDataException("El manifiesto de actualizacion esta vacio.");
 
@@ -95,8 +95,8 @@ internal static class UpdateService
                     throw new IOException("El tamano anunciado de la actualizacion no coincide.");
                 }
                 long total = 0;
-                await using (var input = await download.Content.ReadAsStreamAsync(cancellationToken))
-                await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (var input = await download.Content.ReadAsStreamAsync(cancellationToken))
+                using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     var buffer = new byte[81_920];
                     int count;

@@ -27,7 +27,7 @@ static class UpdateSignature
         {
             // A missing signature counts as invalid rather than throwing.
             if (string.IsNullOrWhiteSpace(manifest.Signature)) return false;
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = EcdsaP256.Create();
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeyBase64 ?? PublicKeyBase64), out _);
             return ecdsa.VerifyData(Payload(manifest), Convert.FromBase64String(manifest.Signature), HashAlgorithmName.SHA256);
         }
@@ -38,7 +38,7 @@ static class UpdateSignature
         // Refuses to overwrite, since losing the private key would leave released clients unable
         // to accept updates.
         if (File.Exists(privateFile)) throw new IOException("The private update key already exists.");
-        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var ecdsa = EcdsaP256.Create(ECCurve.NamedCurves.nistP256);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(privateFile))!);
         File.WriteAllBytes(privateFile, ProtectedData.Protect(ecdsa.ExportPkcs8PrivateKey(), Entropy(), DataProtectionScope.CurrentUser));
         File.WriteAllText(publicFile, Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo()));
@@ -48,7 +48,7 @@ static class UpdateSignature
     internal static void Sign(string unsignedManifestFile, string privateFile, string outputFile)
     {
         var manifest = JsonSerializer.Deserialize<UpdateService.UpdateManifest>(File.ReadAllText(unsignedManifestFile)) ?? throw new InvalidDataException("The update manifest is empty.");
-        using var ecdsa = ECDsa.Create();
+        using var ecdsa = EcdsaP256.Create();
         ecdsa.ImportPkcs8PrivateKey(UnprotectPrivateKey(privateFile), out _);
         var signed = manifest with { Signature = Convert.ToBase64String(ecdsa.SignData(Payload(manifest), HashAlgorithmName.SHA256)) };
         // Checks the fresh signature against the embedded key, so a manifest signed with a

@@ -1,0 +1,7 @@
+namespace PelraRix.Tests;
+
+public class SmokeTests
+{
+    [Fact]
+    public void Runs() => Assert.Equal("en", L.DefaultLanguage);
+}
