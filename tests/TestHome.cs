@@ -1,0 +1,47 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PelraRix.Tests;
+
+/// <summary>
+/// The user's folders (application data, local data, desktop) point into one temporary home for
+/// the whole run, before the program reads any of them, so no test touches the real ones.
+/// </summary>
+internal static class TestHome
+{
+    internal static readonly string Root = Path.Combine(Path.GetTempPath(), "pelrarix-tests-" + Guid.NewGuid().ToString("N"));
+    internal static string Config => Path.Combine(Root, "config");
+    internal static string Data => Path.Combine(Root, "data");
+    internal static string Desktop => Path.Combine(Root, "Desktop");
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Desktop);
+    }
+
+    /// <summary>A fresh folder of the test's own inside the temporary home.</summary>
+    internal static string NewFolder(string name)
+    {
+        var path = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    /// <summary>The program's exe, started as its users start it (mono EXE ARGS), with this home.</summary>
+    internal static (int ExitCode, string Output) RunProgram(params string[] args)
+    {
+        var info = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(typeof(Program).Assembly.Location);
+        foreach (var argument in args) info.ArgumentList.Add(argument);
+        using var process = Process.Start(info)!;
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(120_000), "the program did not exit");
+        return (process.ExitCode, output + error.GetAwaiter().GetResult());
+    }
+}
