@@ -270,7 +270,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private readonly TextBox address = new() { Dock = DockStyle.Top, ReadOnly = true };
-        private readonly TextBox lines = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both };
+        private readonly TextBox lines = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.Vertical };
         private readonly TextBox entry = new() { Anchor = AnchorStyles.Left | AnchorStyles.Right, Enabled = false };
         private readonly Button send = new() { Text = "Send", AutoSize = true, Enabled = false };
         private readonly SynchronizationContext ui;
