@@ -280,6 +280,11 @@ internal sealed class SfPilotSupervisor
                     continue; // stop, recheck or owner exit
                 }
 
+                // The exit can be seen before the motor's last output lines are read: the
+                // parameterless WaitForExit waits for the redirected output to end. Bounded, as a
+                // child the motor left behind may hold the pipe open until the job is disposed.
+                var drained = running.Process;
+                await Task.WhenAny(Task.Run(() => drained.WaitForExit()), Task.Delay(TimeSpan.FromSeconds(5)));
                 // Read ExitCode before Dispose. After Dispose, the Process object can no longer
                 // report it.
                 var code = running.Process.ExitCode;
