@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Web.WebView2.Core;
@@ -8,28 +7,17 @@ using Microsoft.Web.WebView2.WinForms;
 namespace PelraRix.Tests;
 
 /// <summary>
-/// One DashboardForm, shown on a UI thread of its own, with what a test needs to act as the
-/// person and as the page: controls found by text, the browser stand-in's core, a timer that
-/// answers the program's modal dialogs and records their text, and a log of the addresses the
-/// program opened outside.
+/// The dashboard window (the default start), with what a test needs to act as the page as well:
+/// the browser stand-in's core and a log of the addresses the program opened outside.
 /// </summary>
-internal sealed class DashboardUi
+internal sealed class DashboardUi : FormUi<DashboardForm>
 {
-    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     private static readonly string OutsideLog = Path.Combine(TestHome.NewFolder("outside-log"), "opened.txt");
-    private readonly HashSet<Form> answered = [];
 
-    private DashboardUi(DashboardForm form) => Form = form;
+    private DashboardUi(DashboardForm form) : base(form) { }
 
-    internal DashboardForm Form { get; }
     internal CoreWebView2 Core => Field<WebView2>("browser").CoreWebView2;
     internal string Source => Core.Source;
-    /// <summary>The text of every dialog the program showed, oldest first.</summary>
-    internal List<string> Dialogs { get; } = [];
-    /// <summary>How a message box is answered, by its text (default: Yes on Yes/No, else OK).</summary>
-    internal Func<string, DialogResult>? Answer { get; set; }
-    /// <summary>Drives any other modal form the program opens.</summary>
-    internal Action<Form>? OnDialog { get; set; }
 
     internal static SfPilotPaths Pilot => SfPilotPaths.Default;
 
@@ -50,91 +38,26 @@ internal sealed class DashboardUi
             File.WriteAllText(fake, "#!/bin/sh\necho '" + address + "' >> '" + OutsideLog + "'\n");
             Process.Start("chmod", "+x '" + fake + "'")!.WaitForExit();
         }
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            // Mono's WindowsFormsSynchronizationContext posts through one static control made on
-            // the first thread that used it (an earlier test's, gone by now), and every new control
-            // puts it back as the current context. So auto-install is turned off and this thread
-            // gets a context of its own, posting through a control of its own (the setting is
-            // process-wide, so it is put back when the window closes).
-            var autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            using var poster = new Control();
-            poster.CreateControl();
-            SynchronizationContext.SetSynchronizationContext(new UiContext(poster));
-            L.SetForTesting("en");
-            SfPilotFiles.TryDeleteDirectory(Pilot.Base);
-            var form = new DashboardForm();
-            var ui = new DashboardUi(form);
-            using var closer = new System.Windows.Forms.Timer { Interval = 100 };
-            closer.Tick += (_, _) => ui.AnswerDialogs();
-            closer.Start();
-            try
-            {
-                form.Show();
-                ui.Pump(() => ui.Field<WebView2>("browser").CoreWebView2?.Source.StartsWith("https://") == true, "the dashboard to start");
-                test(ui);
-            }
-            catch (Exception ex) { failure = ex; }
-            finally
-            {
-                form.Close();
-                form.Dispose();
-                SfPilotFiles.TryDeleteDirectory(Pilot.Base);
-                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
-            }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try { thread.Start(); thread.Join(); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
-        if (failure != null) throw new Xunit.Sdk.XunitException("UI test failed: " + failure);
+        SfPilotFiles.TryDeleteDirectory(Pilot.Base);
+        try
+        {
+            RunShown(() => new DashboardUi(new DashboardForm()),
+                ui => ui.Field<WebView2>("browser").CoreWebView2?.Source.StartsWith("https://") == true, "the dashboard to start", test);
+        }
+        finally
+        {
+            SfPilotFiles.TryDeleteDirectory(Pilot.Base);
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 
     /// <summary>True once the program has opened this address outside.</summary>
     internal bool OpenedOutside(string address) =>
         TryPump(() => File.Exists(OutsideLog) && File.ReadAllLines(OutsideLog).Contains(address), 10);
 
-    internal void Pump(Func<bool> until, string what, int seconds = 10)
-    {
-        if (!TryPump(until, seconds)) throw new TimeoutException("Waited " + seconds + " s for " + what + "; dialogs: " + string.Join(" | ", Dialogs));
-    }
-
-    internal bool TryPump(Func<bool> until, double seconds)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!until())
-        {
-            if (DateTime.UtcNow > deadline) return false;
-            Application.DoEvents();
-            Thread.Sleep(15);
-        }
-        return true;
-    }
-
-    /// <summary>Lets pending work run for a while (to show that something does NOT happen).</summary>
-    internal void Settle(double seconds = 0.7) => TryPump(() => false, seconds);
-
-    internal T Field<T>(string name) => (T)typeof(DashboardForm).GetField(name, Private)!.GetValue(Form)!;
-
     internal Task Call(string method) => (Task)typeof(DashboardForm).GetMethod(method, Private)!.Invoke(Form, null)!;
-
-    internal IEnumerable<Control> Controls(Control? root = null)
-    {
-        foreach (Control child in (root ?? Form).Controls)
-        {
-            yield return child;
-            foreach (var inner in Controls(child)) yield return inner;
-        }
-    }
-
-    internal Control Find(string text) => Controls().First(c => c.Text == text);
-
-    internal bool Shows(string text) => Controls().Any(c => c.Visible && c.Text.StartsWith(text, StringComparison.Ordinal));
-
-    internal void Click(string text) => ((Button)Find(text)).PerformClick();
 
     /// <summary>Opens the "▾" menu as a person does and clicks the item with this text.</summary>
     internal void MenuClick(string text)
@@ -171,25 +94,6 @@ internal sealed class DashboardUi
         handler?.Invoke(Core, new CoreWebView2WebMessageReceivedEventArgs(source, json));
     }
 
-    private void AnswerDialogs()
-    {
-        foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != Form && !answered.Contains(f)).ToList())
-        {
-            answered.Add(dialog);
-            var text = dialog.GetType().GetField("msgbox_text", Private)?.GetValue(dialog) as string;
-            if (text == null)
-            {
-                Dialogs.Add(dialog.GetType().Name);
-                if (OnDialog != null) { OnDialog(dialog); continue; }
-                dialog.Close();
-                continue;
-            }
-            Dialogs.Add(text);
-            var yesNo = (MessageBoxButtons)dialog.GetType().GetField("msgbox_buttons", Private)!.GetValue(dialog)! == MessageBoxButtons.YesNo;
-            dialog.DialogResult = Answer?.Invoke(text) ?? (yesNo ? DialogResult.Yes : DialogResult.OK);
-        }
-    }
-
     /// <summary>An MT5 data folder under the home's MetaQuotes/Terminal whose origin.txt names a folder with terminal64.exe.</summary>
     internal static Terminal NewTerminal()
     {
@@ -205,17 +109,9 @@ internal sealed class DashboardUi
     internal static void EndSupervisors()
     {
         var exe = typeof(DashboardForm).Assembly.Location;
-        IEnumerable<int> Mine() => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(p => p!.All(char.IsDigit)).Select(int.Parse!)
-            .Where(pid => { try { var c = File.ReadAllText("/proc/" + pid + "/cmdline"); return c.Contains(exe) && c.Contains("--sfpilot-motor"); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; } });
+        IEnumerable<int> Mine() => TestHome.Running(exe).Where(p => p.Value.Contains("--sfpilot-motor")).Select(p => p.Key);
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (Mine().Any() && DateTime.UtcNow < deadline) Thread.Sleep(100);
         foreach (var pid in Mine()) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
-    }
-
-    private sealed class UiContext(Control control) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) => control.BeginInvoke(d, state);
-        public override void Send(SendOrPostCallback d, object? state) => control.Invoke(d, state);
-        public override SynchronizationContext CreateCopy() => this;
     }
 }

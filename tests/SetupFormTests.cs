@@ -75,7 +75,7 @@ public class SetupFormTests
                 Assert.False(Directory.Exists(Path.Combine(terminal.DataFolder, "MQL5", "Experts")));
             });
         }
-        finally { StandIn.KillStarted(terminal.ExePath); }
+        finally { TestHome.KillStarted(terminal.ExePath); }
     }
 
     [Fact]
@@ -111,8 +111,8 @@ public class SetupFormTests
                     l => l.Contains("TargetPath=" + terminal.ExePath + "\n") && l.Contains("Arguments=/config:\"" + receipt.IniPath + "\"\n"));
 
                 // MT5 was started with the written profile, which signs it into the broker account.
-                ui.Pump(() => StandIn.Running(terminal.ExePath).Count == 1, "MT5 to open");
-                var started = Assert.Single(StandIn.Running(terminal.ExePath).Values);
+                ui.Pump(() => TestHome.Running(terminal.ExePath).Count == 1, "MT5 to open");
+                var started = Assert.Single(TestHome.Running(terminal.ExePath).Values);
                 Assert.EndsWith(" /config:" + receipt.IniPath, started);
                 Assert.StartsWith("[Common]\nLogin=12345678\nPassword=secret-value\nServer=Broker-Live 01\n", Lines(receipt.IniPath));
 
@@ -126,13 +126,13 @@ public class SetupFormTests
                 ui.Pump(() => ui.Status.StartsWith("Authorize https://api.dormedor-ai.com in MT5.", StringComparison.Ordinal), "the status of the setup file");
 
                 ui.Click("Open MT5 with DormeDor");
-                ui.Pump(() => StandIn.Running(" /config:" + receipt.IniPath).Count == 2, "MT5 to open again");
+                ui.Pump(() => TestHome.Running(" /config:" + receipt.IniPath).Count == 2, "MT5 to open again");
                 // The password leaves the profile once MT5 has had time to read it (15 s).
                 ui.Pump(() => !File.ReadAllText(receipt.IniPath).Contains("Password="), "the password to be scrubbed", 25);
                 Assert.StartsWith("[Common]\nLogin=12345678\nServer=Broker-Live 01\n", Lines(receipt.IniPath));
             });
         }
-        finally { StandIn.KillStarted(terminal.ExePath); }
+        finally { TestHome.KillStarted(terminal.ExePath); }
     }
 
     // ---- 3. install in all -------------------------------------------------------------------
@@ -159,11 +159,11 @@ public class SetupFormTests
                     Assert.True(File.Exists(Path.Combine(terminal.DataFolder, "MQL5", "Experts", "DormeDor", "DormeDorEA.ex5")));
                     Assert.Contains(DashboardApp.Pending(), p => p.Session == receipt.Session);
                     Assert.Contains(shortcuts, l => l.Contains("TargetPath=" + terminal.ExePath + "\n"));
-                    Assert.Empty(StandIn.Running(terminal.ExePath));
+                    Assert.Empty(TestHome.Running(terminal.ExePath));
                 }
             });
         }
-        finally { StandIn.KillStarted(first.ExePath); StandIn.KillStarted(second.ExePath); }
+        finally { TestHome.KillStarted(first.ExePath); TestHome.KillStarted(second.ExePath); }
     }
 
     // ---- 4. install MetaTrader 5 (offline here) ------------------------------------------------
@@ -229,9 +229,9 @@ public class SetupFormTests
             {
                 ui.Fill(Token, consent: true, dashboardApp: true);
                 ui.Click("Install and open selected MT5");
-                ui.Pump(() => StandIn.Running(app).Count > 0, "the installed app to start", 30);
+                ui.Pump(() => TestHome.Running(app).Count > 0, "the installed app to start", 30);
             });
-            Assert.EndsWith(app + " --dashboard", Assert.Single(StandIn.Running(app).Values));
+            Assert.EndsWith(app + " --dashboard", Assert.Single(TestHome.Running(app).Values));
             Assert.Equal(File.ReadAllBytes(typeof(Program).Assembly.Location), File.ReadAllBytes(app));
             Assert.Contains("TargetPath=" + app + "\nArguments=--dashboard\n", File.ReadAllText(Path.Combine(TestHome.Desktop, "SFShuttle.lnk")));
             // Offline the started app never loads the dashboard, so the handed-over token stays for it.
@@ -239,8 +239,8 @@ public class SetupFormTests
         }
         finally
         {
-            StandIn.KillStarted(app);
-            StandIn.KillStarted(terminal.ExePath);
+            TestHome.KillStarted(app);
+            TestHome.KillStarted(terminal.ExePath);
             DashboardApp.ForgetLoginToken();
         }
     }

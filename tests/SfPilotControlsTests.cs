@@ -145,7 +145,7 @@ public class SfPilotControlsTests
                 };
                 ui.MenuClick("Change MT5");
                 Assert.Equal(terminal.ExePath, SfPilotSettings.Read(Pilot).TerminalPath);
-                Assert.Equal(new[] { "SfPilotTerminalForm", "SfPilotTerminalForm" }, ui.Dialogs);
+                Assert.Equal(new[] { "MT5 that SFPilot reads prices from", "MT5 that SFPilot reads prices from" }, ui.Dialogs);
             });
         }
         finally { Directory.Delete(terminal.DataFolder, true); }

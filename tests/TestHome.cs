@@ -33,15 +33,44 @@ internal static class TestHome
     }
 
     /// <summary>The program's exe, started as its users start it (mono EXE ARGS), with this home.</summary>
-    internal static (int ExitCode, string Output) RunProgram(params string[] args)
+    internal static (int ExitCode, string Output) RunProgram(params string[] args) => RunExe(typeof(Program).Assembly.Location, args);
+
+    /// <summary>A copy of the program's exe, started as its users start it, with this home.</summary>
+    internal static (int ExitCode, string Output) RunExe(string exe, params string[] args)
     {
         var info = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(typeof(Program).Assembly.Location);
+        info.ArgumentList.Add(exe);
         foreach (var argument in args) info.ArgumentList.Add(argument);
         using var process = Process.Start(info)!;
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEndAsync();
         if (!process.WaitForExit(120_000)) { process.Kill(); Assert.Fail("the program did not exit"); }
         return (process.ExitCode, output.GetAwaiter().GetResult() + error.GetAwaiter().GetResult());
+    }
+
+    /// <summary>The command lines (arguments joined by spaces) of the processes running this file.</summary>
+    internal static Dictionary<int, string> Running(string file)
+    {
+        var found = new Dictionary<int, string>();
+        foreach (var dir in Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)))
+        {
+            try
+            {
+                var line = File.ReadAllText(Path.Combine(dir, "cmdline")).TrimEnd('\0').Replace('\0', ' ');
+                if (line.Contains(file)) found[int.Parse(Path.GetFileName(dir))] = line;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+        return found;
+    }
+
+    /// <summary>Ends the processes the program started from this file, so no window or sleeper stays.</summary>
+    internal static void KillStarted(string file)
+    {
+        foreach (var pid in Running(file).Keys)
+        {
+            try { using var started = Process.GetProcessById(pid); started.Kill(); started.WaitForExit(5000); }
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { }
+        }
     }
 }

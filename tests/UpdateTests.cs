@@ -35,11 +35,11 @@ public class UpdateTests
             File.Copy(Exe, helper, true);
             var helperHash = Sha(helper);
             // No marker at all: nothing authorizes this helper.
-            Assert.Equal(7, RunExe(helper, "--apply-update", Environment.ProcessId.ToString(), helperHash).ExitCode);
+            Assert.Equal(7, TestHome.RunExe(helper, "--apply-update", Environment.ProcessId.ToString(), helperHash).ExitCode);
 
             // A marker naming this helper and its real hash, with a signature no key of ours made.
             WriteMarker(helper, "9.0.0");
-            var (code, output) = RunExe(helper, "--apply-update", Environment.ProcessId.ToString(), helperHash);
+            var (code, output) = TestHome.RunExe(helper, "--apply-update", Environment.ProcessId.ToString(), helperHash);
             Assert.True(code == 7, "exit " + code + ": " + output);
             Assert.Equal(installed, File.ReadAllBytes(Installed));
             Assert.Empty(Directory.GetFiles(DashboardApp.AppFolder, "DormeDor.exe.*.new"));
@@ -64,7 +64,7 @@ public class UpdateTests
         try
         {
             File.Copy(Exe, Path.Combine(sibling, "DormeDor.exe"), true);
-            Assert.Equal(3, RunExe(Path.Combine(sibling, "DormeDor.exe"), "--apply-update", "123", Hash).ExitCode);
+            Assert.Equal(3, TestHome.RunExe(Path.Combine(sibling, "DormeDor.exe"), "--apply-update", "123", Hash).ExitCode);
         }
         finally { Directory.Delete(sibling, true); }
     }
@@ -375,28 +375,11 @@ public class UpdateTests
     }
 
     /// <summary>Starts a copy of the program's exe as its users start it (mono EXE ARGS), with the test home.</summary>
-    private static Process StartExe(string exe, params string[] args) => StartExe(exe, new System.Text.StringBuilder(), args);
-
-    private static Process StartExe(string exe, System.Text.StringBuilder output, params string[] args)
+    private static Process StartExe(string exe)
     {
-        var info = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        var info = new ProcessStartInfo("mono") { UseShellExecute = false };
         info.ArgumentList.Add(exe);
-        foreach (var argument in args) info.ArgumentList.Add(argument);
-        var process = Process.Start(info)!;
-        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        return process;
-    }
-
-    private static (int ExitCode, string Output) RunExe(string exe, params string[] args)
-    {
-        var output = new System.Text.StringBuilder();
-        using var process = StartExe(exe, output, args);
-        Assert.True(process.WaitForExit(120_000), "the program did not exit");
-        process.WaitForExit();
-        lock (output) return (process.ExitCode, output.ToString());
+        return Process.Start(info)!;
     }
 
     /// <summary>True when the X server shows a window with this title belonging to this process.</summary>
