@@ -323,7 +323,7 @@ internal static class DashboardApp
             || (parsed.Scheme != Uri.UriSchemeHttps && parsed.Scheme != Uri.UriSchemeHttp
                 && parsed.Scheme != Uri.UriSchemeMailto))
             return;
-        Process.Start(new ProcessStartInfo(parsed.AbsoluteUri) { UseShellExecute = true })?.Dispose();
+        Process.OpenAddress(parsed.AbsoluteUri);
     }
 
     internal sealed record PendingSetup(string Session, string DataFolder, DateTimeOffset CreatedUtc);

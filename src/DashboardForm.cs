@@ -272,7 +272,7 @@ internal sealed class DashboardForm : Form
             if (sfpilotBusy) return;
             sfpilotBusy = true;
             await StartSfPilotAsync();
-            Process.Start(new ProcessStartInfo(SfPilotUi.PageUrl) { UseShellExecute = true })?.Dispose();
+            Process.OpenAddress(SfPilotUi.PageUrl);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or System.ComponentModel.Win32Exception or System.Security.SecurityException)
         { ShowSfPilotMessage(L.T("No se pudo iniciar SFPilot: ", "SFPilot could not be started: ") + ex.Message, MessageBoxIcon.Error); }

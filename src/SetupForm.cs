@@ -410,7 +410,7 @@ internal sealed class SetupForm : Form
         finally { if (Marshal.IsComObject(shell!)) Marshal.FinalReleaseComObject(shell!); }
     }
 
-    private static void OpenUrl(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+    private static void OpenUrl(string url) => Process.OpenAddress(url);
 
     private void Guard(Action action)
     {

@@ -1,5 +1,6 @@
 // What net48 and Mono lack and Polyfill doesn't give, as C# 14 extension members doing the real
 // thing, so the program's calling lines stay as they were written for .NET 8.
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -29,6 +30,24 @@ internal static class MonoGaps
             if (Path.DirectorySeparatorChar == '/') return path.StartsWith("/", StringComparison.Ordinal);
             return (path.Length >= 2 && Separator(path[0]) && Separator(path[1]))
                 || (path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && Separator(path[2]));
+        }
+    }
+
+    extension(Process)
+    {
+        /// <summary>
+        /// Opens an address in the user's browser, as Windows' shell does for a shell-executed URL.
+        /// Mono 6.8 would run the address itself as a program and throw, so there xdg-open opens it.
+        /// </summary>
+        public static void OpenAddress(string address)
+        {
+            var info = new ProcessStartInfo(address) { UseShellExecute = true };
+            if (Type.GetType("Mono.Runtime") is not null)
+            {
+                info = new ProcessStartInfo("xdg-open") { UseShellExecute = false };
+                info.ArgumentList.Add(address);
+            }
+            Process.Start(info)?.Dispose();
         }
     }
 

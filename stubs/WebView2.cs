@@ -6,8 +6,8 @@
 // changes), then fetch the address with an HTTP GET (10 s timeout) and raise NavigationCompleted,
 // IsSuccess meaning a 2xx answer; a navigation replaced by a newer one reports nothing. Events are
 // raised on the UI thread, and the program's calls must come from it, as with the real control.
-// The control shows, as lines of text, the current address, every script it was given (cut to one
-// line of 200 characters) and the web messages both ways; its text field lets a person act as the
+// The control shows, as lines of text, the current address, every script it was given (whole, on
+// one line) and the web messages both ways; its text field lets a person act as the
 // page: an absolute http(s) address is followed as a link, anything else is posted to the program
 // as a web message (text that is not JSON goes as a JSON string, as postMessage("text") would).
 //
@@ -245,11 +245,7 @@ namespace Microsoft.Web.WebView2.Core
             ? parsed.AbsoluteUri
             : throw new ArgumentException("Not an absolute address: " + uri, nameof(uri));
 
-        private static string OneLine(string text)
-        {
-            text = Regex.Replace(text, @"\s+", " ").Trim();
-            return text.Length > 200 ? text[..200] + "..." : text;
-        }
+        private static string OneLine(string text) => Regex.Replace(text, @"\s+", " ").Trim();
 
         private void OnUi(Action action)
         {

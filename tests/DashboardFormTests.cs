@@ -43,11 +43,12 @@ public class DashboardFormTests
         Assert.True(ui.OpenedOutside("https://example.com/x"));
         Assert.Equal(DashboardApp.Url, ui.Source);
 
-        // The sign-in address can't be opened here (see OpenExternal in the report): that throws.
-        Record.Exception(() => ui.Core.FollowLink("https://accounts.google.com/gsi/select"));
-        Assert.Contains("sfshuttle_port=", ui.Field<ShuttleAuthSession>("shuttleAuth").LoginUrl);
+        ui.Core.FollowLink("https://accounts.google.com/gsi/select");
+        var login = ui.Field<ShuttleAuthSession>("shuttleAuth").LoginUrl;
+        Assert.Contains("sfshuttle_port=", login);
+        Assert.True(ui.OpenedOutside(login));
         Assert.Equal(DashboardApp.Url, ui.Source);
-    }, "https://example.com/x");
+    });
 
     [Fact]
     public void Configure_MT5_without_a_token_sends_the_page_to_login() => Run(ui =>

@@ -8,12 +8,10 @@ namespace PelraRix.Tests;
 
 /// <summary>
 /// The dashboard window (the default start), with what a test needs to act as the page as well:
-/// the browser stand-in's core and a log of the addresses the program opened outside.
+/// the browser stand-in's core.
 /// </summary>
 internal sealed class DashboardUi : FormUi<DashboardForm>
 {
-    private static readonly string OutsideLog = Path.Combine(TestHome.NewFolder("outside-log"), "opened.txt");
-
     private DashboardUi(DashboardForm form) : base(form) { }
 
     internal CoreWebView2 Core => Field<WebView2>("browser").CoreWebView2;
@@ -21,41 +19,17 @@ internal sealed class DashboardUi : FormUi<DashboardForm>
 
     internal static SfPilotPaths Pilot => SfPilotPaths.Default;
 
-    /// <summary>
-    /// Runs the test on a UI thread: a fresh SFPilot folder, the form shown and initialized. The
-    /// addresses given are the ones the program may open outside: Mono 6.8 shell-executes a URL by
-    /// first running it as a program looked up in PATH (its xdg-open fallback is broken), so each
-    /// gets an executable at PATH/https:/host/path that logs it.
-    /// </summary>
-    internal static void Run(Action<DashboardUi> test, params string[] outside)
+    /// <summary>Runs the test on a UI thread: a fresh SFPilot folder, the form shown and initialized.</summary>
+    internal static void Run(Action<DashboardUi> test)
     {
-        var bin = TestHome.NewFolder("outside");
-        File.Delete(OutsideLog);
-        foreach (var address in outside)
-        {
-            var fake = Path.Combine(bin, address.Replace("://", ":/"));
-            Directory.CreateDirectory(Path.GetDirectoryName(fake)!);
-            File.WriteAllText(fake, "#!/bin/sh\necho '" + address + "' >> '" + OutsideLog + "'\n");
-            Process.Start("chmod", "+x '" + fake + "'")!.WaitForExit();
-        }
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         SfPilotFiles.TryDeleteDirectory(Pilot.Base);
         try
         {
             RunShown(() => new DashboardUi(new DashboardForm()),
                 ui => ui.Field<WebView2>("browser").CoreWebView2?.Source.StartsWith("https://") == true, "the dashboard to start", test);
         }
-        finally
-        {
-            SfPilotFiles.TryDeleteDirectory(Pilot.Base);
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
+        finally { SfPilotFiles.TryDeleteDirectory(Pilot.Base); }
     }
-
-    /// <summary>True once the program has opened this address outside.</summary>
-    internal bool OpenedOutside(string address) =>
-        TryPump(() => File.Exists(OutsideLog) && File.ReadAllLines(OutsideLog).Contains(address), 10);
 
     internal Task Call(string method) => (Task)typeof(DashboardForm).GetMethod(method, Private)!.Invoke(Form, null)!;
 

@@ -52,6 +52,7 @@ internal abstract class FormUi<TForm> where TForm : Form
             poster.CreateControl();
             InvokeControl.SetValue(null, poster);
             L.SetForTesting("en");
+            File.Delete(TestHome.Opened);
             var ui = create();
             using var closer = new System.Windows.Forms.Timer { Interval = 100 };
             closer.Tick += (_, _) => ui.AnswerDialogs();
@@ -87,6 +88,10 @@ internal abstract class FormUi<TForm> where TForm : Form
         }
         return true;
     }
+
+    /// <summary>True once the program has opened this address in the browser.</summary>
+    internal bool OpenedOutside(string address) =>
+        TryPump(() => File.Exists(TestHome.Opened) && File.ReadAllLines(TestHome.Opened).Contains(address), 10);
 
     /// <summary>Lets pending work run for a while (to show that something does NOT happen).</summary>
     internal void Settle(double seconds = 0.7) => TryPump(() => false, seconds);

@@ -32,6 +32,8 @@ public class SetupFormTests
         Assert.Equal("Select your terminal. Close only that MT5 before installing.", ui.Status);
 
         Assert.Equal("EA 4.00 | Published version", ui.Field<Label>("version").Text);
+        ui.Click("Use my broker's MT5...");
+        Assert.True(ui.OpenedOutside("https://www.metatrader5.com/en/download"));
 
         var wrong = Path.Combine(TestHome.NewFolder("downloads"), "mt5setup.exe");
         File.WriteAllText(wrong, "not MT5");

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -9,8 +10,7 @@ namespace PelraRix.Tests;
 /// <summary>
 /// The SFPilot controls of the dashboard window (job 8): the SFPilot button, its "▾" menu and the
 /// local script bridge, driven as a person and as the page (the stand-in runs no JavaScript, so the
-/// test posts the page's answers). Under Mono the supervisor's named mutex is never seen from
-/// here, so the window always takes the runner for stopped.
+/// test posts the page's answers).
 /// </summary>
 public class SfPilotControlsTests
 {
@@ -49,7 +49,33 @@ public class SfPilotControlsTests
                 ui.Pump(() => SfPilotStatus.Read(Pilot)?.State == "error", "the supervisor's status", 30);
                 ui.Pump(() => ui.Shows("Error"), "the status label");
                 Assert.Empty(ui.Dialogs);
-            }, SfPilotUi.PageUrl);
+            });
+        }
+        finally { EndSupervisors(); }
+    }
+
+    [Fact]
+    public void A_paired_PC_starts_the_supervisor_shows_it_running_and_Stop_ends_it_and_its_motor()
+    {
+        try
+        {
+            Run(ui =>
+            {
+                SfPilotKey.Save(Key, Pilot.KeyFile);
+                new SfPilotSettings(SfPilotTests.Terminal(), false).Write(Pilot);
+                SfPilotTests.InstallMotor("read key\nexec sleep 600");
+                ui.AllowSfPilot();
+                ui.Click("SFPilot");
+                Assert.True(ui.OpenedOutside(SfPilotUi.PageUrl));
+                ui.Pump(() => ui.Shows("Running"), "the running supervisor", 30);
+                var motor = Process.GetProcessById(SfPilotStatus.Read(Pilot)!.Pid!.Value);
+
+                ui.MenuClick("Stop SFPilot");
+                ui.Pump(() => ui.Shows("Stopped"), "the stopped supervisor", 30);
+                Assert.True(motor.WaitForExit(5000), "the motor outlived its supervisor");
+                Assert.Equal("stopped", SfPilotStatus.Read(Pilot)?.State);
+                Assert.Empty(ui.Dialogs);
+            });
         }
         finally { EndSupervisors(); }
     }

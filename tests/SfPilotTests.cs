@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace PelraRix.Tests;
 
@@ -39,13 +40,7 @@ public sealed class SfPilotTests : IDisposable
         new SfPilotSettings(terminal, false).Write(Pilot);
         // An installed motor whose Python is a script: it prints the line it reads on stdin and its
         // arguments, then exits 4, the motor's "the backend refused the key".
-        var motor = new InstalledMotor("0.1.0", Path.Combine(Pilot.Motor, "0.1.0"), null);
-        Executable(motor.PythonExe, "#!/bin/sh\nread key\necho \"motor got $key\"\necho \"motor args $*\"\nexit 4\n");
-        Executable(motor.NodeExe, "#!/bin/sh\n");
-        Directory.CreateDirectory(Path.GetDirectoryName(motor.RunnerPy)!);
-        File.WriteAllText(motor.RunnerPy, "print(1)");
-        Directory.CreateDirectory(motor.ResinDir);
-        File.WriteAllText(Pilot.CurrentFile, "0.1.0");
+        InstallMotor("read key\necho \"motor got $key\"\necho \"motor args $*\"\nexit 4");
         // What a crash in the middle of an install leaves behind.
         Directory.CreateDirectory(Path.Combine(Pilot.Motor, ".0.2.0-partial"));
         File.WriteAllText(Path.Combine(Pilot.Motor, "app-0.2.0.zip"), "half");
@@ -84,10 +79,19 @@ public sealed class SfPilotTests : IDisposable
             Assert.False(supervisor.WaitForExit(2000), "the supervisor gave up instead of retrying");
             Assert.Contains("motor check: Transient", File.ReadAllText(Pilot.Log));
             Assert.True(SfPilotKey.Read(Pilot.KeyFile) == Key, "an unreachable service cost the key");
+
+            // One supervisor a session: a second one answers 0 at once and the first keeps running,
+            // until the stop event, set from this other process, ends it.
+            var (code, output) = TestHome.RunProgram("--sfpilot-motor");
+            Assert.True(code == 0 && !supervisor.HasExited, output);
+            Assert.Single(Regex.Matches(File.ReadAllText(Pilot.Log), "supervisor .* started"));
+            Assert.True(SfPilotSupervisor.StopAndWait(TimeSpan.FromSeconds(20)));
+            Assert.True(supervisor.WaitForExit(10_000), "the stop event did not reach the supervisor");
+            Assert.Equal((0, "stopped"), (supervisor.ExitCode, SfPilotStatus.Read(Pilot)?.State));
+            Assert.False(SfPilotSupervisor.IsRunning());
         }
         finally
         {
-            // The stop event does not cross processes under Mono, so the test ends its own process.
             if (!supervisor.HasExited) supervisor.Kill();
             supervisor.WaitForExit(10_000);
         }
@@ -150,8 +154,20 @@ public sealed class SfPilotTests : IDisposable
         Assert.Throws<IOException>(() => SfPilotMotorStore.ExtractZip(twice, Path.Combine(folder, "twice"), "app"));
     }
 
+    /// <summary>Motor 0.1.0 installed and current, its Python a shell script with this body.</summary>
+    internal static void InstallMotor(string python)
+    {
+        var motor = new InstalledMotor("0.1.0", Path.Combine(Pilot.Motor, "0.1.0"), null);
+        Executable(motor.PythonExe, "#!/bin/sh\n" + python + "\n");
+        Executable(motor.NodeExe, "#!/bin/sh\n");
+        Directory.CreateDirectory(Path.GetDirectoryName(motor.RunnerPy)!);
+        File.WriteAllText(motor.RunnerPy, "print(1)");
+        Directory.CreateDirectory(motor.ResinDir);
+        File.WriteAllText(Pilot.CurrentFile, "0.1.0");
+    }
+
     /// <summary>The MT5 the settings name: only its terminal64.exe has to be there.</summary>
-    private static string Terminal()
+    internal static string Terminal()
     {
         var exe = Path.Combine(TestHome.NewFolder("MT5 for SFPilot"), "terminal64.exe");
         File.WriteAllBytes(exe, [0x4d, 0x5a]);

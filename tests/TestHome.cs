@@ -22,7 +22,17 @@ internal static class TestHome
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Desktop);
+        // The program opens addresses in the browser through xdg-open: a recording one comes first
+        // on PATH, so no browser starts and a test sees what was opened.
+        var bin = Path.GetDirectoryName(Opened)!;
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + Opened + "'\n");
+        Process.Start("chmod", "+x '" + Path.Combine(bin, "xdg-open") + "'")!.WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
+
+    /// <summary>The addresses given to xdg-open, one a line.</summary>
+    internal static string Opened => Path.Combine(Root, "xdg-open", "opened.txt");
 
     /// <summary>A fresh folder of the test's own inside the temporary home.</summary>
     internal static string NewFolder(string name)
