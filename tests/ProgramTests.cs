@@ -32,6 +32,23 @@ public class ProgramTests
     }
 
     [Fact]
+    public void Inspect_lists_a_portable_MT5_outside_the_application_data_only_while_it_runs()
+    {
+        var output = Path.Combine(TestHome.NewFolder("inspect"), "inspect.json");
+        List<(string?, string?)> Portable()
+        {
+            Assert.Equal(0, TestHome.RunProgram("--inspect", "--output", output).ExitCode);
+            using var json = JsonDocument.Parse(File.ReadAllText(output));
+            return json.RootElement.GetProperty("terminals").EnumerateArray().Where(t => t.GetProperty("Portable").GetBoolean())
+                .Select(t => (t.GetProperty("DataFolder").GetString(), t.GetProperty("ExePath").GetString())).ToList();
+        }
+        var mt5 = StandIn.Start(portable: true);
+        var listed = (mt5.Terminal.DataFolder, mt5.Terminal.ExePath);
+        using (mt5) Assert.Contains(listed, Portable());
+        Assert.DoesNotContain(listed, Portable());
+    }
+
+    [Fact]
     public void Inspect_without_output_prints_the_json_on_the_console()
     {
         var (code, output) = TestHome.RunProgram("--inspect");

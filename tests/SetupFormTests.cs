@@ -127,8 +127,12 @@ public class SetupFormTests
                 }));
                 ui.Pump(() => ui.Status.StartsWith("Authorize https://api.dormedor-ai.com in MT5.", StringComparison.Ordinal), "the status of the setup file");
 
+                // An open MT5 is not started twice; once closed, it opens again.
                 ui.Click("Open MT5 with DormeDor");
-                ui.Pump(() => TestHome.Running(" /config:" + receipt.IniPath).Count == 2, "MT5 to open again");
+                Assert.StartsWith("MT5 is already open.", ui.Status);
+                TestHome.KillStarted(terminal.ExePath);
+                ui.Click("Open MT5 with DormeDor");
+                ui.Pump(() => TestHome.Running(" /config:" + receipt.IniPath).Count == 1, "MT5 to open again");
                 // The password leaves the profile once MT5 has had time to read it (15 s).
                 ui.Pump(() => !File.ReadAllText(receipt.IniPath).Contains("Password="), "the password to be scrubbed", 25);
                 Assert.StartsWith("[Common]\nLogin=12345678\nServer=Broker-Live 01\n", Lines(receipt.IniPath));
@@ -140,11 +144,12 @@ public class SetupFormTests
     // ---- 3. install in all -------------------------------------------------------------------
 
     [Fact]
-    public void Install_in_all_installs_every_detected_MT5_without_opening_any()
+    public void Install_in_all_installs_every_detected_MT5_without_opening_any_and_skips_an_open_one()
     {
         NoTerminals();
         var first = StandIn.OpenedOnce();
         var second = StandIn.OpenedOnce();
+        using var open = StandIn.Start();
         try
         {
             Run(ui =>
@@ -152,7 +157,8 @@ public class SetupFormTests
                 ui.Fill(Token, consent: true);
                 ui.Click("Install in all without opening MT5");
                 ui.Pump(() => ui.Status.StartsWith("Installed in", StringComparison.Ordinal), "the installs");
-                Assert.Equal("Installed in 2 terminal(s) without opening them. Skipped because they were running: 0.", ui.Status);
+                Assert.Equal("Installed in 2 terminal(s) without opening them. Skipped because they were running: 1.", ui.Status);
+                Assert.False(Directory.Exists(Path.Combine(open.Terminal.DataFolder, "PelraRix")));
                 var shortcuts = Directory.GetFiles(TestHome.Desktop, "DormeDor MT5 *.lnk").Select(File.ReadAllText).ToList();
                 foreach (var terminal in new[] { first, second })
                 {
@@ -163,6 +169,13 @@ public class SetupFormTests
                     Assert.Contains(shortcuts, l => l.Contains("TargetPath=" + terminal.ExePath + "\n"));
                     Assert.Empty(TestHome.Running(terminal.ExePath));
                 }
+
+                // Installing into the open one is refused.
+                ui.Field<ComboBox>("terminals").SelectedItem = open.Terminal;
+                ui.Click("Install and open selected MT5");
+                ui.Pump(() => ui.Status.StartsWith("Cierra", StringComparison.Ordinal), "the refusal");
+                Assert.Equal("Cierra el MT5 seleccionado antes de instalar. Los demas pueden seguir abiertos.", ui.Status);
+                Assert.False(Directory.Exists(Path.Combine(open.Terminal.DataFolder, "PelraRix")));
             });
         }
         finally { TestHome.KillStarted(first.ExePath); TestHome.KillStarted(second.ExePath); }

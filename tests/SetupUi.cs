@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace PelraRix.Tests;
 
@@ -49,8 +47,8 @@ internal sealed class SetupUi : FormUi<SetupForm>
 }
 
 /// <summary>
-/// The MT5 stand-in (stubs/mt5/terminal64.exe) copied into an install folder of its own and
-/// started once, so it makes its data folder as MT5's first start does.
+/// The MT5 stand-in (stubs/mt5/terminal64.exe, built from terminal64.c) copied into an install
+/// folder of its own and started once, so it makes its data folder as MT5's first start does.
 /// </summary>
 internal sealed class StandIn : IDisposable
 {
@@ -70,31 +68,34 @@ internal sealed class StandIn : IDisposable
         }
     }
 
-    /// <summary>A running stand-in whose data folder exists (it stays open until disposed).</summary>
-    internal static StandIn Start()
+    /// <summary>A running stand-in whose data folder exists (it stays open until disposed); a portable one keeps it beside itself.</summary>
+    internal static StandIn Start(bool portable = false)
     {
         var install = TestHome.NewFolder("MT5 install");
         var exe = Path.Combine(install, "terminal64.exe");
         File.Copy(Stub, exe);
         Process.Start("chmod", "+x '" + exe + "'")!.WaitForExit();
-        var process = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        // The stand-in names its data folder by the MD5 of its own folder, as MT5 hashes its path.
-        var id = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(install)));
-        var data = Path.Combine(TestHome.Config, "MetaQuotes", "Terminal", id);
+        var process = Process.Start(new ProcessStartInfo(exe, portable ? "/portable" : "") { UseShellExecute = false, RedirectStandardOutput = true })!;
         var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!Origin(Path.Combine(data, "origin.txt")).Equals(install, StringComparison.Ordinal))
+        string? data;
+        while ((data = portable ? (Directory.Exists(Path.Combine(install, "MQL5")) ? install : null) : DataFolderOf(install)) == null)
         {
             if (DateTime.UtcNow > deadline) throw new TimeoutException("the MT5 stand-in made no data folder");
             Thread.Sleep(20);
         }
-        return new StandIn(process, new Terminal(data, exe, false));
+        return new StandIn(process, new Terminal(data, exe, portable));
     }
 
-    // The stand-in writes origin.txt in two steps (the BOM, then the folder): read until complete.
-    private static string Origin(string file)
+    // The stand-in names its data folder by a hash of its own folder, as MT5 does: the folder is
+    // found by its origin.txt instead.
+    private static string? DataFolderOf(string install)
     {
-        try { return File.Exists(file) ? File.ReadAllText(file) : ""; }
-        catch (IOException) { return ""; }
+        var terminals = Path.Combine(TestHome.Config, "MetaQuotes", "Terminal");
+        return !Directory.Exists(terminals) ? null : Directory.GetDirectories(terminals).FirstOrDefault(dir =>
+        {
+            try { return File.ReadAllText(Path.Combine(dir, "origin.txt")) == install; }
+            catch (IOException) { return false; }
+        });
     }
 
     /// <summary>A terminal opened once and closed again, as a person leaves MT5 before installing.</summary>

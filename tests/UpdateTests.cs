@@ -127,7 +127,10 @@ public class UpdateTests
     {
         var shipped = Artifact.Load();
         var (sentinel, _) = InstalledAt("3.80");
-        var made = new List<Terminal> { sentinel };
+        // An open MT5: neither start-up nor the button touches its EA.
+        using var open = StandIn.Start();
+        var (_, openEa) = InstalledAt("3.80", at: open.Terminal);
+        var made = new List<Terminal> { sentinel, open.Terminal };
         try
         {
             Run(ui =>
@@ -146,6 +149,8 @@ public class UpdateTests
                 Assert.Contains("EA updated in 1 terminal.", report);
                 // terminal64.exe stamped build 4000; the shipped EA needs build 4620.
                 Assert.Contains("1 terminal is too old for this EA: update MetaTrader 5 and press again.", report);
+                Assert.Contains("1 terminal is open: close MetaTrader 5 and press again.", report);
+                Assert.Equal(openEa, File.ReadAllBytes(Expert(open.Terminal)));
                 Assert.Matches("[0-9]+ terminals? (was|were) not installed by SFShuttle: use Configure MT5.", report);
 
                 Assert.Equal(shipped.Bytes, File.ReadAllBytes(Expert(older)));
@@ -320,9 +325,9 @@ public class UpdateTests
     // ---- helpers -------------------------------------------------------------------------------
 
     /// <summary>A terminal with an EA installed by the program and recorded as this version.</summary>
-    private static (Terminal Terminal, byte[] Ea) InstalledAt(string version, int? terminalBuild = null)
+    private static (Terminal Terminal, byte[] Ea) InstalledAt(string version, int? terminalBuild = null, Terminal? at = null)
     {
-        var terminal = NewTerminal();
+        var terminal = at ?? NewTerminal();
         if (terminalBuild is { } build) StampBuild(terminal.ExePath, build);
         var candidate = SelfTests.Candidate(version);
         Installer.Install(terminal, candidate, new InstallOptions("test_token_0123456789", "EURUSD", "H1", true, Guid.NewGuid().ToString("N")), _ => false);
