@@ -98,6 +98,8 @@ internal sealed class EventWaitHandle : System.Threading.EventWaitHandle
 {
     private readonly string path;
     private readonly System.Threading.Timer poll;
+    // A poll that read the file before Set or Reset wrote it must not apply that state after them.
+    private readonly object gate = new();
 
     internal EventWaitHandle(bool initialState, EventResetMode mode, string name) : base(initialState, mode)
     {
@@ -120,9 +122,9 @@ internal sealed class EventWaitHandle : System.Threading.EventWaitHandle
         return exists;
     }
 
-    public new bool Set() { Write('1'); return base.Set(); }
+    public new bool Set() { lock (gate) { Write('1'); return base.Set(); } }
 
-    public new bool Reset() { Write('0'); return base.Reset(); }
+    public new bool Reset() { lock (gate) { Write('0'); return base.Reset(); } }
 
     protected override void Dispose(bool explicitDisposing)
     {
@@ -140,10 +142,13 @@ internal sealed class EventWaitHandle : System.Threading.EventWaitHandle
     {
         try
         {
-            using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            if (file.ReadByte() == '1') base.Set(); else base.Reset();
+            lock (gate)
+            {
+                using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                if (file.ReadByte() == '1') base.Set(); else base.Reset();
+            }
         }
-        // A file removed with the temp folder reads as unsignalled; a disposed handle is left alone.
+        // A file removed with the temp folder leaves the state as it was; so does a disposed handle.
         catch (Exception ex) when (ex is IOException or ObjectDisposedException) { }
     }
 }

@@ -13,22 +13,6 @@ internal abstract class FormUi<TForm> where TForm : Form
     private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!;
     private readonly HashSet<Form> answered = [];
 
-    /// <summary>
-    /// A control on a UI thread that lives as long as the test run: work the program posts after a
-    /// test has ended (the password scrub 15 s after MT5 opens) runs there, instead of failing
-    /// on a control that is gone and taking the test host down.
-    /// </summary>
-    private static readonly Lazy<Control> Keeper = new(() =>
-    {
-        Control? control = null;
-        using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() => { control = new Control(); control.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return control!;
-    });
-
     protected FormUi(TForm form) => Form = form;
 
     internal TForm Form { get; }
@@ -64,11 +48,14 @@ internal abstract class FormUi<TForm> where TForm : Form
                 test(ui);
             }
             catch (Exception ex) { failure = ex; }
-            finally { ui.Form.Close(); ui.Form.Dispose(); InvokeControl.SetValue(null, Keeper.Value); }
+            finally { ui.Form.Close(); ui.Form.Dispose(); InvokeControl.SetValue(null, UiKeeper.Control); }
         });
         thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        lock (UiKeeper.Between)
+        {
+            thread.Start();
+            thread.Join();
+        }
         if (failure != null) throw new Xunit.Sdk.XunitException("UI test failed: " + failure);
     }
 
@@ -129,4 +116,41 @@ internal abstract class FormUi<TForm> where TForm : Form
             dialog.DialogResult = Answer?.Invoke(text) ?? (yesNo ? DialogResult.Yes : DialogResult.OK);
         }
     }
+}
+
+/// <summary>One keeper for every window type's tests, so no two threads ever pump at once.</summary>
+internal static class UiKeeper
+{
+    /// <summary>Held by a test while its window runs, and by the keeper while it runs posted work.</summary>
+    internal static readonly object Between = new();
+
+    /// <summary>
+    /// A control on a UI thread that lives as long as the test run: work the program posts after a
+    /// test has ended (the password scrub 15 s after MT5 opens) runs there, instead of failing
+    /// on a control that is gone and taking the test host down. It runs only between tests: two
+    /// threads reading X events at once take each other's, and a text box scrolling on the test's
+    /// thread then waits forever for its expose event.
+    /// </summary>
+    private static readonly Lazy<Control> Keeper = new(() =>
+    {
+        Control? control = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            control = new Control();
+            control.CreateControl();
+            ready.Set();
+            while (true)
+            {
+                lock (Between) Application.DoEvents();
+                Thread.Sleep(15);
+            }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control!;
+    });
+
+    internal static Control Control => Keeper.Value;
 }
