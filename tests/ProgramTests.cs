@@ -147,6 +147,7 @@ public class ProgramTests
         {
             var (code, output) = TestHome.RunProgram("--self-test", "--test-root", root);
 
+            Assert.True(File.Exists(Path.Combine(root, "setup-self-tests.txt")), "no results (exit " + code + "): " + output);
             var results = File.ReadAllLines(Path.Combine(root, "setup-self-tests.txt"));
             Assert.Empty(results.Where(line => line.StartsWith("FAIL")));
             Assert.Contains(results, line => line.StartsWith("PASS "));
