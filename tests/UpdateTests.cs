@@ -112,11 +112,12 @@ public class UpdateTests
         var (terminal, old) = InstalledAt("3.80");
         try
         {
-            // The EA manifest host is offline, so the shipped 4.00 is what start-up installs.
-            Run(ui => ui.Pump(() => File.ReadAllBytes(Expert(terminal)).SequenceEqual(shipped.Bytes), "the start-up EA update", 30));
+            // The EA manifest host is offline, so the shipped 4.00 is what start-up installs; the
+            // receipt is written last.
+            Run(ui => ui.Pump(() => Receipt(terminal).EaSha256 == shipped.Manifest.Sha256, "the start-up EA update", 30));
+            Assert.Equal(shipped.Bytes, File.ReadAllBytes(Expert(terminal)));
             var receipt = Receipt(terminal);
             Assert.Equal("4.00", receipt.EaVersion);
-            Assert.Equal(shipped.Manifest.Sha256, receipt.EaSha256);
             Assert.Equal(old, File.ReadAllBytes(Path.Combine(receipt.BackupDirectory, "DormeDorEA.ex5")));
         }
         finally { Directory.Delete(terminal.DataFolder, true); }
