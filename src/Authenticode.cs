@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 
 namespace PelraRix;
 
@@ -39,10 +40,12 @@ internal static class Authenticode
             // Reads the signer certificate only after trust passed, so the subject check applies
             // to a verified signature.
             using var certificate = X509Certificate.CreateFromSignedFile(path);
-            // Accepts the publisher as either the organization or common name; this is a substring
-            // match, ignoring case.
-            if (!certificate.Subject.Contains("O=" + publisher, StringComparison.OrdinalIgnoreCase) &&
-                !certificate.Subject.Contains("CN=" + publisher, StringComparison.OrdinalIgnoreCase))
+            // Accepts the publisher as either the whole organization or common name, ignoring case.
+            // The subject is split at the commas outside quoted values, so a name that only starts
+            // with or contains the publisher's is another publisher.
+            var names = Regex.Matches(certificate.Subject, "(?:[^,\"]|\"(?:[^\"]|\"\")*\")+").Cast<Match>().Select(name => name.Value.Trim());
+            if (!names.Any(name => name.Equals("O=" + publisher, StringComparison.OrdinalIgnoreCase) ||
+                                   name.Equals("CN=" + publisher, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new IOException(MessageCatalog.Format("installer_publisher_mismatch", "La firma digital no pertenece a {0}.", publisher));
             }

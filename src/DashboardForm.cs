@@ -257,6 +257,9 @@ internal sealed class DashboardForm : Form
     {
         if (browser.CoreWebView2 == null || !DashboardApp.IsInternalUrl(browser.Source?.AbsoluteUri ?? ""))
         { ShowSfPilotMessage(L.T("Abre tu dashboard e inicia sesion antes de vincular SFPilot.", "Open your dashboard and sign in before pairing SFPilot.")); return; }
+        // Only a click that set the busy flag clears it, so one that finds another action busy
+        // leaves that action's flag in place.
+        var ownsBusy = false;
         try
         {
             // With a valid key, pairing is skipped. Without one, a busy flag or a failed pairing
@@ -270,13 +273,13 @@ internal sealed class DashboardForm : Form
             // This is checked again after pairing because another action may have set the flag
             // while pairing awaited.
             if (sfpilotBusy) return;
-            sfpilotBusy = true;
+            sfpilotBusy = ownsBusy = true;
             await StartSfPilotAsync();
             Process.OpenAddress(SfPilotUi.PageUrl);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or System.ComponentModel.Win32Exception or System.Security.SecurityException)
         { ShowSfPilotMessage(L.T("No se pudo iniciar SFPilot: ", "SFPilot could not be started: ") + ex.Message, MessageBoxIcon.Error); }
-        finally { sfpilotBusy = false; RefreshSfPilotStatus(); }
+        finally { if (ownsBusy) sfpilotBusy = false; RefreshSfPilotStatus(); }
     }
 
     private async Task<bool> PairSfPilotAsync()

@@ -161,7 +161,7 @@ internal static class EaService
             Console.WriteLine($"changelog: {manifest.Changelog?.Length ?? 0} entrada(s)");
             return 0;
         }
-        catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException or UriFormatException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or UriFormatException or ArgumentException)
         {
             Console.WriteLine("RECHAZADO: " + ex.Message);
             return 1;

@@ -76,14 +76,16 @@ internal sealed class SetupForm : Form
         header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         header.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        using (var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
-            if (icon != null) header.Controls.Add(new PictureBox
-            {
-                Image = new Bitmap(icon),
-                SizeMode = PictureBoxSizeMode.Zoom,
-                Size = new Size(48, 48),
-                Margin = new Padding(0, 2, 14, 0)
-            }, 0, 0);
+        // GDI+ reads a bitmap's stream again when it paints, so the resource stream stays open for
+        // as long as the logo is shown.
+        var logo = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png");
+        if (logo != null) header.Controls.Add(new PictureBox
+        {
+            Image = new Bitmap(logo),
+            SizeMode = PictureBoxSizeMode.Zoom,
+            Size = new Size(48, 48),
+            Margin = new Padding(0, 2, 14, 0)
+        }, 0, 0);
         var titleBlock = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, BackColor = Color.Transparent, Margin = new Padding(0) };
         titleBlock.Controls.Add(new Label { Text = "SFShuttle", Font = Theme.Title(20), ForeColor = Theme.Ink, AutoSize = true, Margin = new Padding(0, 0, 0, 2) });
         var whatsNew = Theme.Info(L.T("Ver las novedades del asesor experto.", "See the Expert Advisor release notes."));
@@ -326,7 +328,8 @@ internal sealed class SetupForm : Form
                 {
                     var options = baseOptions with { Session = Guid.NewGuid().ToString("N") };
                     var setup = await Task.Run(() => Installer.Install(terminal, artifact, options));
-                    DashboardApp.RememberSetup(setup);
+                    // As in the single install, a pending setup that cannot be recorded does not fail a finished install.
+                    try { DashboardApp.RememberSetup(setup); } catch (IOException) { }
                     CreateShortcut(terminal, setup, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
                     if (windowsStart.Checked) CreateShortcut(terminal, setup, Environment.GetFolderPath(Environment.SpecialFolder.Startup));
                     installed++;

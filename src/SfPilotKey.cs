@@ -71,8 +71,11 @@ internal static class SfPilotKey
     {
         if (!File.Exists(file)) return true;          // no copy left to revoke – nothing to lose
         var key = Read(file);
-        // False leaves the file in place so a later attempt can still revoke it.
-        return key != null && await revoke(key);      // unreadable -> keep it, do not report success
+        // False leaves the file in place so a later attempt can still revoke it; a confirmed
+        // revocation forgets the key.
+        if (key == null || !await revoke(key)) return false;      // unreadable -> keep it, do not report success
+        Delete(file);
+        return true;
     }
 
 }

@@ -92,7 +92,8 @@ internal static class Theme
                         var combo = (ComboBox)s;
                         using var fondo = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? SurfaceHi : Surface);
                         e.Graphics.FillRectangle(fondo, e.Bounds);
-                        TextRenderer.DrawText(e.Graphics, combo.GetItemText(combo.Items[e.Index]), Body(9.5f), e.Bounds, Ink, TextFormatFlags.VerticalCenter);
+                        using var fuente = Body(9.5f);
+                        TextRenderer.DrawText(e.Graphics, combo.GetItemText(combo.Items[e.Index]), fuente, e.Bounds, Ink, TextFormatFlags.VerticalCenter);
                     };
                     break;
 
@@ -143,8 +144,9 @@ internal static class Theme
                     if (c is Panel panel)
                     {
                         // TabPage derives from Panel. Pages get the theme background, while
-                        // ordinary panels go transparent so they show whatever is behind them.
-                        panel.BackColor = c is TabPage ? Bg : Color.Transparent;
+                        // ordinary panels go transparent so they show whatever is behind them; a
+                        // panel given its own colour (a card, a rule) keeps it.
+                        panel.BackColor = c is TabPage ? Bg : panel.BackColor != parent.BackColor ? panel.BackColor : Color.Transparent;
                         panel.ForeColor = Ink;
                     }
                     break;
@@ -229,10 +231,10 @@ internal static class Theme
             // With no tabs there is nothing to share out, and the check also keeps the division
             // from running with a zero divisor.
             if (tc.TabCount < 1) return;
-            // Integer division can leave a few pixels short, so one pixel is added back; e.g. 600
-            // px over 4 tabs gives 150 + 1 = 151. Below 120 px per tab the floor wins and the tabs
-            // overflow the strip.
-            int itemWidth = Math.Max(120, tc.ClientSize.Width / tc.TabCount + 1);
+            // Integer division can leave a few pixels short, which keeps the tabs inside the
+            // strip; e.g. 600 px over 4 tabs gives 150. Below 120 px per tab the floor wins and the
+            // tabs overflow the strip.
+            int itemWidth = Math.Max(120, tc.ClientSize.Width / tc.TabCount);
             // Setting ItemSize re-lays out the header, so it is written only when the width really
             // changes, which keeps Resize from rewriting it when nothing moved.
             if (tc.ItemSize.Width != itemWidth) tc.ItemSize = new Size(itemWidth, 34);
@@ -249,8 +251,7 @@ internal static class Theme
 
         tc.DrawItem += (s, e) =>
         {
-            // The brush and pen are disposed, but the Font and StringFormat made here are new on
-            // every paint.
+            // The brushes, font and string format are made on every paint and disposed after it.
             var page = tc.TabPages[e.Index];
             bool selected = tc.SelectedIndex == e.Index;
             using (var bg = new SolidBrush(selected ? SurfaceHi : Bg))
@@ -264,9 +265,10 @@ internal static class Theme
 
             using var txt = new SolidBrush(selected ? Ink : Ink2);
             {
-                var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using var font = new Font("Segoe UI", 10f, selected ? FontStyle.Bold : FontStyle.Regular);
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                e.Graphics.DrawString(page.Text, new Font("Segoe UI", 10f, selected ? FontStyle.Bold : FontStyle.Regular), txt, e.Bounds, fmt);
+                e.Graphics.DrawString(page.Text, font, txt, e.Bounds, fmt);
             }
         };
     }
@@ -290,7 +292,8 @@ internal static class Theme
             var txt = tips.GetToolTip(e.AssociatedControl) ?? "";
             // The text wraps at 380 px. The +24 and +20 leave room for the 1 px border plus the 11
             // px and 9 px insets used in Draw; e.g. 200×40 of text becomes a 224×60 tip.
-            var sz = TextRenderer.MeasureText(txt, Body(9.5f), new Size(380, 0), TextFormatFlags.WordBreak);
+            using var font = Body(9.5f);
+            var sz = TextRenderer.MeasureText(txt, font, new Size(380, 0), TextFormatFlags.WordBreak);
             e.ToolTipSize = new Size(sz.Width + 24, sz.Height + 20);
         };
         tips.Draw += (_, e) =>
@@ -302,7 +305,8 @@ internal static class Theme
             // fit the tip that was measured.
             var r = Rectangle.Inflate(e.Bounds, -11, -9);
             var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
-            TextRenderer.DrawText(e.Graphics, e.ToolTipText, Body(9.5f), r, Ink, flags);
+            using var font = Body(9.5f);
+            TextRenderer.DrawText(e.Graphics, e.ToolTipText, font, r, Ink, flags);
         };
         return tips;
     }

@@ -32,6 +32,9 @@ public class SetupFormTests
         Assert.Equal("Select your terminal. Close only that MT5 before installing.", ui.Status);
 
         Assert.Equal("EA 4.00 | Published version", ui.Field<Label>("version").Text);
+        // The tabs share the strip's width without overflowing it into scroll arrows.
+        var tabs = ui.Field<TabControl>("tabs");
+        Assert.InRange(tabs.ItemSize.Width * tabs.TabCount, tabs.ClientSize.Width - tabs.TabCount, tabs.ClientSize.Width);
         ui.Click("Use my broker's MT5...");
         Assert.True(ui.OpenedOutside("https://www.metatrader5.com/en/download"));
 
@@ -44,12 +47,21 @@ public class SetupFormTests
 
         // The "i" beside the version line opens the release notes, newest version first.
         string[] shown = [];
-        ui.OnDialog = window => { shown = ui.Controls(window).Select(c => c.Text).ToArray(); window.Close(); };
+        System.Drawing.Color[] rules = [];
+        ui.OnDialog = window =>
+        {
+            shown = ui.Controls(window).Select(c => c.Text).ToArray();
+            rules = ui.Controls(window).OfType<Panel>().Where(p => p.Height == 1).Select(p => p.BackColor).ToArray();
+            window.Close();
+        };
         var notes = ui.Controls().OfType<Label>().Single(l => l.Text == "i" && l.Cursor == Cursors.Hand);
         typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(notes, [EventArgs.Empty]);
         Assert.Equal("Expert Advisor release notes", ui.Dialogs.Last());
         Assert.Contains(shown, t => t.Contains(EaChangelog.Entries[0].TitleEn));
         Assert.Contains(shown, t => t.Contains("Open the application and press Update EA."));
+        // The theme keeps the rules between versions drawn in its line colour.
+        Assert.NotEmpty(rules);
+        Assert.All(rules, colour => Assert.Equal(Theme.Line, colour));
     });
 
     // ---- 2. install into the selected MT5 and open it ----------------------------------------

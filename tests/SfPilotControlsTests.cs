@@ -193,6 +193,51 @@ public class SfPilotControlsTests
         Assert.False(File.Exists(Pilot.KeyFile));
     });
 
+    [Fact]
+    public void SFPilot_pressed_while_an_unpair_waits_for_the_runner_starts_nothing()
+    {
+        // A runner that holds its name until the test lets go keeps the unpair waiting.
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var runner = new Thread(() =>
+        {
+            using var mutex = new Mutex(true, SfPilotSupervisor.MutexName);
+            held.Set();
+            release.Wait();
+            mutex.ReleaseMutex();
+        });
+        runner.Start();
+        held.Wait();
+        try
+        {
+            Run(ui =>
+            {
+                SfPilotKey.Save(Key, Pilot.KeyFile);
+                ui.AllowSfPilot();
+                ui.MenuClick("Unpair this PC");
+                ui.Click("SFPilot");
+                ui.Click("SFPilot");
+                ui.Settle();
+                release.Set();
+                ui.Pump(() => ui.Dialogs.Count == 2, "the unpair report", 30);
+                Assert.False(File.Exists(Pilot.KeyFile));
+                Assert.False(File.Exists(TestHome.Opened) && File.ReadAllLines(TestHome.Opened).Contains(SfPilotUi.PageUrl));
+            });
+        }
+        finally { release.Set(); runner.Join(); }
+    }
+
+    [Fact]
+    public void Revoking_before_forgetting_deletes_the_key_only_once_the_service_confirms()
+    {
+        var file = Path.Combine(TestHome.NewFolder("key"), "motor.key");
+        SfPilotKey.Save(Key, file);
+        Assert.False(SfPilotKey.RevokeBeforeForgetAsync(file, _ => Task.FromResult(false)).GetAwaiter().GetResult());
+        Assert.Equal(Key, SfPilotKey.Read(file));
+        Assert.True(SfPilotKey.RevokeBeforeForgetAsync(file, key => Task.FromResult(key == Key)).GetAwaiter().GetResult());
+        Assert.False(File.Exists(file));
+    }
+
     // ---- the local script bridge -------------------------------------------------------------
 
     /// <summary>Posts a bridge request as the page and returns the program's answer, if any.</summary>
