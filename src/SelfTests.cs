@@ -195,7 +195,7 @@ internal static class SelfTests
             Throws(() => Installer.UpdateEa(terminal, released with { Manifest = released.Manifest with {
                 Channel = "candidate" } }, updated, _ => false));
         });
-        Test("EA auto-update never goes back to an older version (1.3.2, S-1)", () =>
+        Test("EA auto-update never goes back to an older version", () =>
         {
             // El canal publica 3.80; la instalación ya está en ese número.
             var receipt = JsonSerializer.Deserialize<InstallReceipt>(
@@ -221,7 +221,7 @@ internal static class SelfTests
 
         var EBASE = 5320;
         var EHIGH = 5660;
-        Test("EA is not written over a terminal older than its build (1.3.5, La Lista 130)", () =>
+        Test("EA is not written over a terminal older than its build", () =>
         {
             // EA antiguo instalado y registrado, para medir si se toca.
             var receipt = JsonSerializer.Deserialize<InstallReceipt>(
@@ -244,7 +244,7 @@ internal static class SelfTests
             Assert(File.ReadAllBytes(expert).SequenceEqual(before), "EA untouched on the older terminal");
             var host = File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json"));
 
-            // La instalación nueva tampoco sortea el rechazo (S-1).
+            // La instalación nueva tampoco sortea el rechazo.
             void NewInstall()
             {
                 Installer.Install(terminal, SelfTests.Candidate("3.91", EHIGH),
@@ -581,8 +581,8 @@ internal static class SelfTests
                     .GetAwaiter().GetResult();
             }
 
-            // ---- módulo 1: desvincular revoca la llave en el backend --------
-            Test("SFPilot unpair revokes the motor key at the backend before forgetting it (La Lista 176)", () =>
+            // ---- desvincular revoca la llave en el backend ------------------
+            Test("SFPilot unpair revokes the motor key at the backend before forgetting it", () =>
             {
                 Assert(Revoke(System.Net.HttpStatusCode.OK, out var http), "200 must count as revoked");
                 var sent = http.Snapshot();
@@ -633,7 +633,7 @@ internal static class SelfTests
                     "a readable key is revoked with itself");
             });
 
-            // ---- módulo 1: contrato de firma ------------------------------------
+            // ---- contrato de firma ----------------------------------------------
             Test("SFPilot motor manifest signature round-trips and every signed field is tamper-proof", () =>
             {
                 var signed = Sign("0.2.0", runtime1, app1);
@@ -720,7 +720,7 @@ internal static class SelfTests
                 Assert(!File.Exists(Path.Combine(folder, "evil.json")), "an invalid manifest must not be signed");
             });
 
-            // ---- módulo 1: manifiesto y HTTP ------------------------------------
+            // ---- manifiesto y HTTP ----------------------------------------------
             Test("SFPilot manifest validation rejects foreign hosts, plain http, bad hashes and bad versions", () =>
             {
                 var signed = Sign("0.2.0", runtime1, app1);
@@ -794,7 +794,7 @@ internal static class SelfTests
                 }
             });
 
-            // ---- módulo 1: descarga verificada, instalación e historial ---------
+            // ---- descarga verificada, instalación e historial -------------------
             Test("SFPilot install verifies size and sha256, sends the key only to the app and reuses the runtime", () =>
             {
                 var paths = Paths();
@@ -863,7 +863,7 @@ internal static class SelfTests
                     "redirect to a foreign host was followed");
             });
 
-            // ---- módulo 1: descompresión segura ---------------------------------
+            // ---- descompresión segura -------------------------------------------
             Test("SFPilot extraction rejects traversal, absolute paths, streams and wrong roots", () =>
             {
                 var folder = Path.Combine(root, "sfpilot-zip");
@@ -914,7 +914,7 @@ internal static class SelfTests
                 Assert(SfPilotExit.NextFailures(0, TimeSpan.FromSeconds(1), TimeSpan.FromMinutes(10)) == 1);
             });
 
-            // ---- módulo 1: arranque automático, llave y supervisor --------------
+            // ---- arranque automático, llave y supervisor ------------------------
             Test("SFPilot Run key value, motor key format and command line without the key", () =>
             {
                 var launcher = Path.Combine(root, "Programs", "DormeDor", "DormeDor.exe");
@@ -1231,7 +1231,7 @@ internal static class SelfTests
                 L.SetForTesting("en");
             });
 
-            // ---- módulo 2: el ciclo completo contra un motor de un único uso ----
+            // ---- el ciclo completo contra un motor de un único uso --------------
             // Un ejecutable real (cmd.exe) toma el papel del motor verificado: cada
             // motor se ejecuta una vez y termina con el código que se le pide, que
             // es exactamente la interfaz que SFPilot debe interpretar.
