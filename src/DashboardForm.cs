@@ -211,13 +211,13 @@ internal sealed class DashboardForm : Form
     {
         // The 3-second timer can tick while the form is closing.
         if (IsDisposed) return;
-        SfPilotLabel e;
+        SfPilotLabel label;
         bool sirve, emparejado;
         try
         {
             sirve = SfPilotSupervisor.IsRunning("Local\\DormeDor.SFPilot.Motor");
             emparejado = File.Exists(sfpilotPaths.KeyFile);
-            e = SfPilotUi.DescribeStatus(SfPilotStatus.Read(sfpilotPaths), SfPilotRunnerStatus.Read(sfpilotPaths), sirve, emparejado);
+            label = SfPilotUi.DescribeStatus(SfPilotStatus.Read(sfpilotPaths), SfPilotRunnerStatus.Read(sfpilotPaths), sirve, emparejado);
         }
         // Se invoca desde el tic del temporizador; una limpieza concurrente puede borrar el archivo
         // antes o durante su lectura.
@@ -228,18 +228,18 @@ internal sealed class DashboardForm : Form
         var visible = sfpilotAllowed || emparejado || sirve;
         sfpilot.Visible = visible;
         sfpilotOptions.Visible = visible;
-        sfpilotStatus.Visible = visible && e.Kind.Length > 0;
+        sfpilotStatus.Visible = visible && label.Kind.Length > 0;
         if (!sfpilotStatus.Visible) return;
         // The text is set only when it changes, so the 3-second refresh does not reassign the same
         // value.
-        if (sfpilotStatus.Text != e.Text) sfpilotStatus.Text = e.Text;
-        sfpilotStatus.ForeColor = e.Kind switch
+        if (sfpilotStatus.Text != label.Text) sfpilotStatus.Text = label.Text;
+        sfpilotStatus.ForeColor = label.Kind switch
         {
             "running" => Theme.Lime,
             "error" or "plan" or "login" => Theme.Danger,
             _ => Theme.Ink2,
         };
-        Theme.Tips.SetToolTip(sfpilotStatus, e.Tip);
+        Theme.Tips.SetToolTip(sfpilotStatus, label.Tip);
     }
 
     private string? PickSfPilotTerminal(string? current)

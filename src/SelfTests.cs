@@ -219,8 +219,8 @@ internal static class SelfTests
             Assert(EaService.EsMasNuevo("4.04", "4.02") && !EaService.EsMasNuevo("4.02", "4.04"));
         });
 
-        var EBASE = 5320;
-        var EHIGH = 5660;
+        var olderTerminalBuild = 5320;
+        var eaBuild = 5660;
         Test("EA is not written over a terminal older than its build", () =>
         {
             // EA antiguo instalado y registrado, para medir si se toca.
@@ -230,38 +230,38 @@ internal static class SelfTests
             var before = File.ReadAllBytes(expert);
 
             // Cabecera EX5: la build va en los bytes 6-7.
-            var highBytes = SelfTests.Candidate("3.91", EHIGH).Bytes;
-            var low = Installer.Ex5Build(highBytes);
-            Assert(low.GetValueOrDefault() == EHIGH, "build read from bytes 6-7");
+            var highBytes = SelfTests.Candidate("3.91", eaBuild).Bytes;
+            var build = Installer.Ex5Build(highBytes);
+            Assert(build.GetValueOrDefault() == eaBuild, "build read from bytes 6-7");
             Assert(Installer.Ex5Build(new byte[130000]) == null, "not an EX5 header");
             var real = Installer.Ex5Build(Artifact.Load().Bytes);
             Assert(real.HasValue && real.GetValueOrDefault() > 0, "real EA header is readable");
             Assert(Installer.TerminalBuild(terminal) == null, "exe without version info");
 
             // Terminal build 5320 rechaza un EA build 5660.
-            Assert(!Installer.UpdateEa(terminal, SelfTests.Candidate("3.91", EHIGH), receipt,
-                _ => false, terminalBuild: _ => EBASE), "older terminal is skipped");
+            Assert(!Installer.UpdateEa(terminal, SelfTests.Candidate("3.91", eaBuild), receipt,
+                _ => false, terminalBuild: _ => olderTerminalBuild), "older terminal is skipped");
             Assert(File.ReadAllBytes(expert).SequenceEqual(before), "EA untouched on the older terminal");
-            var host = File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json"));
+            var receiptText = File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json"));
 
             // La instalación nueva tampoco sortea el rechazo.
             void NewInstall()
             {
-                Installer.Install(terminal, SelfTests.Candidate("3.91", EHIGH),
+                Installer.Install(terminal, SelfTests.Candidate("3.91", eaBuild),
                     options with { Session = Guid.NewGuid().ToString("N") },
-                    _ => false, terminalBuild: _ => EBASE);
+                    _ => false, terminalBuild: _ => olderTerminalBuild);
             }
             Throws(NewInstall);
             Assert(File.ReadAllBytes(expert).SequenceEqual(before), "install does not overwrite on the older terminal");
-            Assert(File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json")) == host,
+            Assert(File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json")) == receiptText,
                 "receipt untouched");
 
             // Mismo build: se instala. Build desconocida (exe sin versión): también.
-            Assert(Installer.UpdateEa(terminal, SelfTests.Candidate("3.91", EHIGH), receipt,
-                _ => false, terminalBuild: _ => EHIGH), "same build installs");
+            Assert(Installer.UpdateEa(terminal, SelfTests.Candidate("3.91", eaBuild), receipt,
+                _ => false, terminalBuild: _ => eaBuild), "same build installs");
             receipt = JsonSerializer.Deserialize<InstallReceipt>(
                 File.ReadAllText(Path.Combine(data, "PelraRix", "receipt.json")))!;
-            Assert(Installer.UpdateEa(terminal, SelfTests.Candidate("3.92", EHIGH), receipt,
+            Assert(Installer.UpdateEa(terminal, SelfTests.Candidate("3.92", eaBuild), receipt,
                 _ => false, terminalBuild: _ => null), "unknown terminal build does not block");
         });
         Test("path traversal rejected", () => Throws(() => Installer.Under(data, "../escape")));

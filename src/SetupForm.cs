@@ -154,11 +154,11 @@ internal sealed class SetupForm : Form
             finally { dashboardOnly.Enabled = true; }
         };
         Add(dashboardOnly);
-        var actions2 = Flow(); actions2.Controls.Add(install); actions2.Controls.Add(reopen); actions2.Controls.Add(installAll);
+        var installActions = Flow(); installActions.Controls.Add(install); installActions.Controls.Add(reopen); installActions.Controls.Add(installAll);
         install.Click += async (_, _) => await InstallAsync();
         installAll.Click += async (_, _) => await InstallAllAsync();
         reopen.Click += (_, _) => Guard(LaunchInstalled);
-        Add(actions2);
+        Add(installActions);
         Add(Step(L.T("4. Autoriza la conexion en MT5", "4. Authorize the connection in MT5"), L.T("MT5 bloquea las conexiones a internet de los asesores salvo que autorices la direccion a mano. El asesor tambien funciona por el canal push sin esto, pero conviene anadirla. Y el boton Algo Trading de MT5 tiene que estar encendido.", "MT5 blocks expert advisors from reaching the internet unless you allow the address by hand. The EA also works over the push channel without it, but it is worth adding. The Algo Trading button in MT5 must be on as well.")));
         Add(new Label { Text = L.T("En MT5: Herramientas > Opciones > Asesores Expertos. Activa Permitir WebRequest y anade esta URL. Si esta desactivado, activa tambien Algo Trading.", "In MT5: Tools > Options > Expert Advisors. Enable WebRequest and add this URL. Also enable Algo Trading if it is off."), AutoSize = true, MaximumSize = new Size(720, 0) });
         var row = Flow(); row.Controls.Add(new TextBox { Text = "https://api.dormedor-ai.com", ReadOnly = true, Width = 360 }); row.Controls.Add(Make(L.T("Copiar URL", "Copy URL"), () => System.Windows.Forms.Clipboard.SetText("https://api.dormedor-ai.com"))); Add(row);

@@ -154,14 +154,14 @@ internal static class SfPilotLocal
             if (!root.TryGetProperty("nonce", out var nonce) || nonce.ValueKind != JsonValueKind.String
                 || !NonceMatches(nonce.GetString(), sessionNonce)) return null;
             if (!root.TryGetProperty("req", out var req) || req.ValueKind != JsonValueKind.String) return null;
-            var req_ = req.GetString() ?? "";
+            var requestId = req.GetString() ?? "";
             // The req is validated before any reply exists, because it is echoed back in every
             // one.
-            if (!ReqFormat.IsMatch(req_)) return null;
+            if (!ReqFormat.IsMatch(requestId)) return null;
 
             var action = root.TryGetProperty("action", out var a) && a.ValueKind == JsonValueKind.String
                 ? a.GetString() : null;
-            var reply = new Dictionary<string, object?> { ["op"] = Op, ["req"] = req_ };
+            var reply = new Dictionary<string, object?> { ["op"] = Op, ["req"] = requestId };
             try
             {
                 switch (action)
@@ -177,12 +177,12 @@ internal static class SfPilotLocal
             {
                 // A half-filled reply is cleared first so an error never carries fields such as
                 // pine or sha256.
-                Reset(reply, req_);
+                Reset(reply, requestId);
                 Fail(reply, "bad_request");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Reset(reply, req_);
+                Reset(reply, requestId);
                 Fail(reply, "io_error");
             }
             return JsonSerializer.Serialize(reply);
@@ -230,12 +230,12 @@ internal static class SfPilotLocal
     /// </summary>
     private static void Hello(SfPilotPaths paths, Dictionary<string, object?> reply)
     {
-        string? anId = null;
+        string? runnerId = null;
         try
         {
             // A missing or malformed runner id file reads as null; hello never creates one.
             var raw = File.ReadAllText(paths.RunnerIdFile).Trim();
-            if (SfPilotRunnerId.IsValid(raw)) anId = raw;
+            if (SfPilotRunnerId.IsValid(raw)) runnerId = raw;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
@@ -261,7 +261,7 @@ internal static class SfPilotLocal
         reply["version"] = UpdateService.VersionVisible;
         // Only reports that the key file exists; it is not read or decrypted here.
         reply["paired"] = File.Exists(paths.KeyFile);
-        reply["runner_id"] = anId;
+        reply["runner_id"] = runnerId;
         reply["scripts"] = manifest;
     }
 

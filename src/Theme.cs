@@ -350,7 +350,7 @@ internal static class Theme
     /// Al elegir se avisa con la etiqueta del idioma.</summary>
     internal static ContextMenuStrip LanguageMenu(Action<string> alElegir)
     {
-        var t = new ContextMenuStrip
+        var menu = new ContextMenuStrip
         {
             Renderer = new DarkMenuRenderer(),
             BackColor = Surface,
@@ -363,12 +363,12 @@ internal static class Theme
         var es = new ToolStripMenuItem("Castellano") { Tag = "es", Checked = L.Es };
         // The sender is the menu item that was clicked; its Tag ("en" or "es") is what gets passed
         // to the callback.
-        void elegir(object _, EventArgs __) => alElegir((string)((ToolStripItem)_).Tag);
+        void elegir(object sender, EventArgs e) => alElegir((string)((ToolStripItem)sender).Tag);
         en.Click += elegir; es.Click += elegir;
-        t.Items.AddRange(new ToolStripItem[] { en, es });
+        menu.Items.AddRange(new ToolStripItem[] { en, es });
         // Al abrir se marca el idioma activo: puede haber cambiado fuera del menú.
-        t.Opening += (_, __) => { en.Checked = !L.Es; es.Checked = L.Es; };
-        return t;
+        menu.Opening += (_, _) => { en.Checked = !L.Es; es.Checked = L.Es; };
+        return menu;
     }
 
     /// <summary>Botón con aspecto de desplegable: estilo secundario, texto a la izquierda

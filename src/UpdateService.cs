@@ -272,15 +272,15 @@ internal static class UpdateService
                 L.T("El asesor que trae esta version aun no esta publicado, asi que no se instala.",
                     "The EA shipped with this version is not published yet, so it will not be installed."));
         }
-        int done = 0, current = 0, running = 0, andas = 0, antiguos = 0;
+        int done = 0, current = 0, running = 0, notInstalled = 0, antiguos = 0;
         foreach (var terminal in TerminalDiscovery.Find())
         {
             try
             {
                 var receiptPath = Installer.Under(terminal.DataFolder, "PelraRix/receipt.json");
-                if (!File.Exists(receiptPath)) { andas++; continue; }
+                if (!File.Exists(receiptPath)) { notInstalled++; continue; }
                 var receipt = JsonSerializer.Deserialize<InstallReceipt>(File.ReadAllText(receiptPath));
-                if (receipt is null) { andas++; continue; }
+                if (receipt is null) { notInstalled++; continue; }
                 // Terminals that are too old are counted before running ones, so a running old
                 // terminal is reported as too old.
                 if (Installer.TerminalTooOld(terminal, artifact)) { antiguos++; continue; }
@@ -292,10 +292,10 @@ internal static class UpdateService
             {
                 // Any listed failure for one terminal counts it as not installed and the loop
                 // continues with the remaining terminals.
-                andas++;
+                notInstalled++;
             }
         }
-        return new EaUpdateReport(done, current, running, andas, null, antiguos);
+        return new EaUpdateReport(done, current, running, notInstalled, null, antiguos);
     }
 
     /// <summary>La identidad firmada del manifiesto autoriza el fichero descargado antes de ejecutarlo.</summary>
