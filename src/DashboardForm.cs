@@ -147,7 +147,7 @@ internal sealed class DashboardForm : Form
         sfpilotMenu.Opening += (_, _) =>
         {
             sfpilotAutostartItem.Checked = SafeAutostartEnabled();
-            sfpilotStopItem.Enabled = SfPilotSupervisor.IsRunning("Local\\DormeDor.SFPilot.Motor");
+            sfpilotStopItem.Enabled = SfPilotSupervisor.IsRunning(SfPilotSupervisor.MutexName);
             sfpilotUnpairItem.Enabled = SfPilotKey.Read(sfpilotPaths.KeyFile) != null;
         };
         sfpilotOptions.Click += (_, _) => sfpilotMenu.Show(sfpilotOptions, new Point(0, sfpilotOptions.Height));
@@ -215,7 +215,7 @@ internal sealed class DashboardForm : Form
         bool sirve, emparejado;
         try
         {
-            sirve = SfPilotSupervisor.IsRunning("Local\\DormeDor.SFPilot.Motor");
+            sirve = SfPilotSupervisor.IsRunning(SfPilotSupervisor.MutexName);
             emparejado = File.Exists(sfpilotPaths.KeyFile);
             label = SfPilotUi.DescribeStatus(SfPilotStatus.Read(sfpilotPaths), SfPilotRunnerStatus.Read(sfpilotPaths), sirve, emparejado);
         }
@@ -341,7 +341,7 @@ internal sealed class DashboardForm : Form
     /// <summary>
     /// The runner gets up to 20 seconds to stop after the stop signal.
     /// </summary>
-    private static async Task StopSfPilotAsync() => await Task.Run(() => SfPilotSupervisor.StopAndWait(TimeSpan.FromSeconds(20), "Local\\DormeDor.SFPilot.Motor", "Local\\DormeDor.SFPilot.Stop"));
+    private static async Task StopSfPilotAsync() => await Task.Run(() => SfPilotSupervisor.StopAndWait(TimeSpan.FromSeconds(20), SfPilotSupervisor.MutexName, SfPilotSupervisor.StopEventName));
 
     private void ToggleSfPilotAutostart()
     {
@@ -367,7 +367,7 @@ internal sealed class DashboardForm : Form
             if (seleccionado == null) return;
             SaveSfPilotTerminal(seleccionado);
             // Sin un motor en ejecución solo se guarda la preferencia. Si estaba arrancado, Start resuelve la ruta nueva.
-            if (await Task.Run(() => SfPilotSupervisor.StopAndWait(TimeSpan.FromSeconds(20), "Local\\DormeDor.SFPilot.Motor", "Local\\DormeDor.SFPilot.Stop")) && SfPilotKey.Read(sfpilotPaths.KeyFile) != null)
+            if (await Task.Run(() => SfPilotSupervisor.StopAndWait(TimeSpan.FromSeconds(20), SfPilotSupervisor.MutexName, SfPilotSupervisor.StopEventName)) && SfPilotKey.Read(sfpilotPaths.KeyFile) != null)
                 await StartSfPilotAsync();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or System.ComponentModel.Win32Exception)

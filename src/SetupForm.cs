@@ -161,7 +161,7 @@ internal sealed class SetupForm : Form
         Add(installActions);
         Add(Step(L.T("4. Autoriza la conexion en MT5", "4. Authorize the connection in MT5"), L.T("MT5 bloquea las conexiones a internet de los asesores salvo que autorices la direccion a mano. El asesor tambien funciona por el canal push sin esto, pero conviene anadirla. Y el boton Algo Trading de MT5 tiene que estar encendido.", "MT5 blocks expert advisors from reaching the internet unless you allow the address by hand. The EA also works over the push channel without it, but it is worth adding. The Algo Trading button in MT5 must be on as well.")));
         Add(new Label { Text = L.T("En MT5: Herramientas > Opciones > Asesores Expertos. Activa Permitir WebRequest y anade esta URL. Si esta desactivado, activa tambien Algo Trading.", "In MT5: Tools > Options > Expert Advisors. Enable WebRequest and add this URL. Also enable Algo Trading if it is off."), AutoSize = true, MaximumSize = new Size(720, 0) });
-        var row = Flow(); row.Controls.Add(new TextBox { Text = "https://api.dormedor-ai.com", ReadOnly = true, Width = 360 }); row.Controls.Add(Make(L.T("Copiar URL", "Copy URL"), () => System.Windows.Forms.Clipboard.SetText("https://api.dormedor-ai.com"))); Add(row);
+        var row = Flow(); row.Controls.Add(new TextBox { Text = Installer.ServiceUrl, ReadOnly = true, Width = 360 }); row.Controls.Add(Make(L.T("Copiar URL", "Copy URL"), () => System.Windows.Forms.Clipboard.SetText(Installer.ServiceUrl))); Add(row);
         Add(status); Add(new Label { Text = L.T("Las cuentas y perfiles del broker se conservan. El asesor necesita que el ordenador y MT5 permanezcan encendidos.", "Broker accounts and profiles are preserved. The computer and MT5 must remain running for the EA to work."), AutoSize = true, MaximumSize = new Size(720, 0), ForeColor = SystemColors.GrayText });
         statusTimer.Tick += (_, _) => CheckStatus();
         if (!preview) Shown += (_, _) => Guard(() => {
@@ -357,7 +357,7 @@ internal sealed class SetupForm : Form
 
     private void ShowPermissionReminder()
     {
-        try { System.Windows.Forms.Clipboard.SetText("https://api.dormedor-ai.com"); } catch (ExternalException) { /* The user can still copy the visible URL manually. */ }
+        try { System.Windows.Forms.Clipboard.SetText(Installer.ServiceUrl); } catch (ExternalException) { /* The user can still copy the visible URL manually. */ }
         // Show a prominent modal so the user cannot miss the WebRequest permission MT5 requires.
         MessageBox.Show(this,
             L.T("El EA ya esta adjuntado al grafico. Ahora, dentro de MT5:\r\n\r\n1. Herramientas > Opciones > Asesores Expertos.\r\n2. Activa Permitir WebRequest.\r\n3. Anade la URL que hemos copiado: https://api.dormedor-ai.com\r\n4. Comprueba que Trading algoritmico esta activado.\r\n\r\nMT5 puede reiniciarse una vez si necesita actualizarse.",

@@ -218,7 +218,7 @@ internal static class SfPilotLocal
         return root.TryGetProperty("id", out var e)
             && e.ValueKind == JsonValueKind.Number
             && e.TryGetInt64(out id)
-            && id >= 1 && id <= 2147483647;
+            && id >= 1 && id <= int.MaxValue;
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ internal static class SfPilotUi
         if (!NonceFormat.IsMatch(nonce)) throw new ArgumentException("Invalid nonce.");
         return
             $"void(async()=>{{" +
-            $"if(location.origin!=={Literal("https://dashboard.dormedor-ai.com")})return;" +
+            $"if(location.origin!=={Literal(DashboardApp.Origin)})return;" +
             $"const t=localStorage.getItem('sf_token');" +
             $"let code=0;" +
             $"if(t){{" +
@@ -98,7 +98,7 @@ internal static class SfPilotUi
         });
         return
             $"void(async()=>{{" +
-            $"if(location.origin!=={Literal("https://dashboard.dormedor-ai.com")})return;" +
+            $"if(location.origin!=={Literal(DashboardApp.Origin)})return;" +
             $"const t=localStorage.getItem('sf_token');" +
             $"let code=0,key=null,error=null;" +
             $"if(!t){{error='no_session';}}" +

@@ -27,7 +27,7 @@ internal sealed class ShuttleAuthSession : IDisposable
     internal event Action<ShuttleCredentials>? Completed;
 
     internal int Port { get; private set; }
-    internal string LoginUrl => "https://dashboard.dormedor-ai.com/login?next=%2Fsetup&sfshuttle_port=" + Port + "&sfshuttle_nonce=" + nonce;
+    internal string LoginUrl => DashboardApp.Origin + "/login?next=%2Fsetup&sfshuttle_port=" + Port + "&sfshuttle_nonce=" + nonce;
 
     internal void Start()
     {
@@ -55,7 +55,7 @@ internal sealed class ShuttleAuthSession : IDisposable
                     // Browser preflight: the 204 carries the CORS headers, and the loop keeps
                     // waiting for the real POST.
                     if (method == "OPTIONS") { await ReplyAsync(stream, 204, "", token); continue; }
-                    if (method != "POST" || path != "/dormedor-auth" || origin != "https://dashboard.dormedor-ai.com" || body.Length > 2048)
+                    if (method != "POST" || path != "/dormedor-auth" || origin != DashboardApp.Origin || body.Length > 2048)
                     { await ReplyAsync(stream, 403, "rejected", token); continue; }
                     using var json = JsonDocument.Parse(body);
                     var root = json.RootElement;
@@ -116,7 +116,7 @@ internal sealed class ShuttleAuthSession : IDisposable
     {
         var payload = Encoding.UTF8.GetBytes(body);
         var header = "HTTP/1.1 " + status + (status == 200 ? " OK" : status == 204 ? " No Content" : " Forbidden") + "\r\n"
-            + "Access-Control-Allow-Origin: https://dashboard.dormedor-ai.com\r\n"
+            + "Access-Control-Allow-Origin: " + DashboardApp.Origin + "\r\n"
             + "Access-Control-Allow-Private-Network: true\r\n"
             + "Access-Control-Allow-Headers: Content-Type\r\n"
             + "Access-Control-Allow-Methods: POST, OPTIONS\r\n"
