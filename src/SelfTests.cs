@@ -1254,7 +1254,7 @@ internal static class SelfTests
             SfPilotSupervisorOptions Options(SfPilotPaths paths, FakeMotorHttp http,
                 Func<InstalledMotor, (string, List<string>)> command, TimeSpan? check = null)
             {
-                var options = new SfPilotSupervisorOptions
+                return new SfPilotSupervisorOptions
                 {
                     Paths = paths,
                     MutexName = @"Local\DormeDor.SFPilot.SelfTest." + Guid.NewGuid().ToString("N"),
@@ -1264,7 +1264,6 @@ internal static class SelfTests
                     CheckInterval = check ?? TimeSpan.FromHours(6),
                     CommandOverride = command,
                 };
-                return options;
             }
             Test("SFPilot supervisor maps motor exits 3, 4 and 5 and runs the installed motor when the manifest fails", () =>
             {

@@ -84,16 +84,15 @@ internal static class Theme
                     cb.DrawMode = DrawMode.OwnerDrawFixed;
                     // This handler is attached each time Walk reaches the combo, so calling Apply
                     // twice on the same form draws every item twice.
-                    cb.DrawItem += (s, e) =>
+                    cb.DrawItem += (_, e) =>
                     {
                         // DrawItem can fire with Index -1, for example when the list is empty or
                         // nothing is selected; indexing Items with it would throw.
                         if (e.Index < 0) return;
-                        var combo = (ComboBox)s;
                         using var fondo = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? SurfaceHi : Surface);
                         e.Graphics.FillRectangle(fondo, e.Bounds);
                         using var fuente = Body(9.5f);
-                        TextRenderer.DrawText(e.Graphics, combo.GetItemText(combo.Items[e.Index]), fuente, e.Bounds, Ink, TextFormatFlags.VerticalCenter);
+                        TextRenderer.DrawText(e.Graphics, cb.GetItemText(cb.Items[e.Index]), fuente, e.Bounds, Ink, TextFormatFlags.VerticalCenter);
                     };
                     break;
 
@@ -378,12 +377,11 @@ internal static class Theme
         Secondary(b);
         b.TextAlign = ContentAlignment.MiddleLeft;
         b.Padding = new Padding(12, 6, 26, 6);
-        b.Paint += (s, e) =>
+        b.Paint += (_, e) =>
         {
-            var btn = (Button)s;
             // The arrow sits 15 px from the right edge, inside the 26 px right padding set above,
             // so the text never runs under it.
-            int cx = btn.Width - 15, cy = btn.Height / 2 - 1;
+            int cx = b.Width - 15, cy = b.Height / 2 - 1;
             using var ch = new SolidBrush(Ink2);
             e.Graphics.FillPolygon(ch, new[] { new Point(cx - 4, cy - 2), new Point(cx + 4, cy - 2), new Point(cx, cy + 3) });
         };
